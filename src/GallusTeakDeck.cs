@@ -767,7 +767,7 @@ namespace GallusHoldFix
                 if (!beam) beamMat = boardM;
                 var cLin = new GallusMesh.Parts { uvScale = 1.2f };
                 int beams = 0;
-                var cRimS = new GallusMesh.Parts(), cRim = new GallusMesh.Parts(), cope = new GallusMesh.Parts();
+                GallusMesh.Parts cRimS = new GallusMesh.Parts(), cRim = new GallusMesh.Parts(), cope = new GallusMesh.Parts();
                 float rimW = 0.085f * _kx;   // a margin board's width
                 for (int e = 0; e < 4; e++)
                 {

@@ -239,6 +239,11 @@ namespace GallusHoldFix
                 + GallusCargoHatch.DeckUnder(head.x).ToString("F2") + ")" + (l.walk != null ? "" : " - seen only: no walk copy")
                 + (gbtn != null ? "; its click button made (layer " + gm.layer + ")" : "; NO click button") + ".");
         }
+        // One cabin layout's cockpit kit: the bulkhead and its desk go up on it when bought.
+        internal class Kit
+        {
+            public GameObject layout;
+        }
         internal class ShelfKit
         {
             public GameObject layout;
