@@ -243,6 +243,7 @@ namespace GallusHoldFix
         internal class Kit
         {
             public GameObject layout;
+            public GameObject bulk, bulkWalk, desk, deskWalk, steps, stepsWalk;
         }
         internal class ShelfKit
         {

@@ -40,6 +40,7 @@ namespace GallusHoldFix
             Func<float, float> bottom0 = x => BottomAt(hh, x);
 
             Parts l0 = new Parts();
+            Sole(l0, SoleX0, SoleX1, x => SoleHalf, x => floor(x, SoleHalf));
             layouts.Add(Make("Platforms: None", 0, 0, 0, l0, hull, wHull, wood, "GALLUS_PLATFORMS_NONE"));
 
             Parts l1 = new Parts();
@@ -50,6 +51,7 @@ namespace GallusHoldFix
                 Slab(l1, -2.4f, BenchX1, x => BenchOff(hw, side, x), half, TopZ);
                 Legs(l1, -2.4f, 2.8f, side * 0.245f, -0.45999998f);
             }
+            Sole(l1, SoleX0, SoleX1, x => SoleHalf, x => floor(x, SoleHalf));
             layouts.Add(Make("Cargo Benches", 30, 15, 40, l1, hull, wHull, wood, "GALLUS_BENCHES"));
 
             Parts l2 = new Parts();

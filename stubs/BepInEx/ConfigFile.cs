@@ -18,7 +18,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -29,8 +28,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public int Count { get { return _entries.Count; } }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -116,7 +113,6 @@ namespace BepInEx.Configuration
             if (_binding) return;
             SettingChangedEventArgs args = new SettingChangedEventArgs(entry);
             entry.RaiseSettingChanged(this, args);
-            SettingChanged?.Invoke(this, args);
             if (SaveOnConfigSet) Save();
         }
 

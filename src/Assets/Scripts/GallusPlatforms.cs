@@ -439,6 +439,7 @@ namespace GallusHoldFix
             platforms[0].seen.SetActive(true);
             if (platforms[0].walk != null) { platforms[0].walk.SetActive(true); }
             log.LogInfo("Gallus platforms: '" + root.name + "' offers 'Platforms' (part " + (custom.availableParts.Count - 1) + ": " + string.Join(", ", names.ToArray()) + ") in the shipyard.");
+            RegisterBulkheads(root, boat, log);
         }
     }
 }
