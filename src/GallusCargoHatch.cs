@@ -23,8 +23,6 @@ namespace GallusHoldFix
         private static readonly int[] Mass = { 0, 40, 70, 160, 260 };
         private const int BigHouse = 4;   // the deck house joined to the companionway
 
-        // the layers every static pointer sees
-        private const int PointerSees = -604165;
         // her deck at her original size: its top, and the planks' thickness under it
         private const float DeckTop = 0.64f;
         private const float Plank = 0.04f;
@@ -312,11 +310,6 @@ namespace GallusHoldFix
             if (GallusHoldFixPlugin.Log != null) GallusHoldFixPlugin.Log.LogWarning("Gallus cargo hatch: " + s);
         }
 
-        private static int PointerLayer(int layer)
-        {
-            return ((PointerSees >> layer) & 1) != 0 ? layer : 0;
-        }
-
         // ------------------------------ building ------------------------------
 
         private class Mats
@@ -385,7 +378,7 @@ namespace GallusHoldFix
         {
             GameObject go = p.Emit(hinge, name, o.mats);
             if (go == null) return;
-            go.layer = PointerLayer(go.layer);
+            go.layer = GallusPlatforms.PointerLayer(go.layer);
             GallusMesh.ClickBox(go, 0.02f);
             HatchButton b = go.AddComponent<HatchButton>();
             if (b != null) { b.lookText = ""; b.description = ""; b.target = fold; }
@@ -536,7 +529,7 @@ namespace GallusHoldFix
             holder.transform.SetParent(o.seen, false);
             GameObject go = p.Emit(holder.transform, name, o.mats);
             if (go == null) return holder;
-            go.layer = PointerLayer(go.layer);
+            go.layer = GallusPlatforms.PointerLayer(go.layer);
             GallusMesh.ClickBox(go, 0.02f);
             CanvasButton b = go.AddComponent<CanvasButton>();
             if (b != null) { b.lookText = ""; b.description = ""; b.canvas = canvas; }

@@ -238,7 +238,7 @@ namespace GallusHoldFix
         }
 
         // The layer itself if the pointer sees it, else the default layer.
-        static int PointerLayer(int layer)
+        internal static int PointerLayer(int layer)
         {
             return (PointerSees >> layer & 1) == 0 ? 0 : layer;
         }
