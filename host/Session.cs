@@ -356,14 +356,19 @@ namespace GallusHost
                     yield return t;
         }
 
-        // The object of that name, an active one first.
+        // The object of that name or path, an active one first.
         private Transform Named(string name)
         {
             GameObject go = GameObject.Find(name);
             if (go != null) return go.transform;
-            Transform t = All().FirstOrDefault(x => x.name == name);
+            Transform t = All().FirstOrDefault(x => ("/" + PathOf(x)).EndsWith("/" + name.TrimStart('/')));
             if (t == null) throw new Mistake("No object named '" + name + "'.");
             return t;
+        }
+
+        private static string PathOf(Transform t)
+        {
+            return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
         }
 
         private BaseUnityPlugin Plugin

@@ -377,8 +377,17 @@ namespace GallusHoldFix
             public List<GallusScuppers.Hole> holes;
             public ManualLogSource log;
             readonly Dictionary<MeshFilter, Mesh[]> _cuts = new Dictionary<MeshFilter, Mesh[]>();
+            static readonly Dictionary<Mesh, Mesh> _uncut = new Dictionary<Mesh, Mesh>();
 
-            void OnEnable()
+            // Her mesh as it was before the scuppers were cut through it.
+            internal static Mesh Uncut(Mesh m)
+            {
+                Mesh was;
+                return m != null && _uncut.TryGetValue(m, out was) ? was : m;
+            }
+
+            // Also called by the livery when it has put a new mesh on her hull: that one is cut in its turn.
+            internal void OnEnable()
             {
                 try
                 {
@@ -394,6 +403,7 @@ namespace GallusHoldFix
                             int n;
                             was = new[] { mf.sharedMesh, GallusScuppers.Cut(mf.sharedMesh, holes, out n) };
                             _cuts[mf] = was;
+                            _uncut[was[1]] = was[0];
                             faces += n;
                         }
                         mf.sharedMesh = was[1];

@@ -1044,6 +1044,7 @@ namespace GallusHoldFix
                 catch (Exception ex) { Instance.Logger.LogWarning("Gallus ratlines: " + ex.Message + "\n" + ex.StackTrace); }
                 if (Instance._resize.Value)
                     GallusResize.Apply(root, walk, Instance.Logger, Instance._kL.Value, Instance._kW.Value, Instance._kH.Value, Instance._weight.Value);
+                else GallusResize.AppliedHeightFactor = 1f;
                 try
                 {
                     if (Instance._anchorRope.Value > 0f)

@@ -70,6 +70,7 @@ namespace GallusHoldFix
                 GameObject[] coat = Part(custom, boat, d, 1, "GALLUS_COAT_", Coats.Length, i => Coats[i], i => CoatPrice[i]);
                 wood[0].SetActive(true);
                 coat[0].SetActive(true);
+                d.Apply(0, 0, true);   // no coat: her white ash and cedar in the game's own sheen
                 List<string> names = new List<string>();
                 foreach (Livery l in Liveries) names.Add(l.Name.Replace("Wood and Paint: ", ""));
                 log.LogInfo("Gallus livery: '" + root.name + "' offers 'Wood and Paint' (part " + (custom.availableParts.Count - 2) + ": " + string.Join(", ", names.ToArray())
@@ -119,6 +120,13 @@ namespace GallusHoldFix
         private static float GlossOf(Material m)
         {
             return m != null && m.HasProperty("_Glossiness") ? m.GetFloat("_Glossiness") : 0f;
+        }
+
+        // The game's flat finish of a material of hers: for her white ash and cedar, that of the game's own under them.
+        private static float FlatOf(Material m)
+        {
+            Material game;
+            return GlossOf(m != null && GallusDress.GameMats.TryGetValue(m, out game) ? game : m);
         }
 
         // Sits on each option's GameObject: the shipyard switching it on puts it on her.
@@ -196,6 +204,7 @@ namespace GallusHoldFix
                         mesh = _hull;
                     }
                     Dress(r, mesh, wood == 0 ? null : new[] { lv.Top, lv.Bottom, lv.Trim, lv.Trim, lv.Bottom }, outside);
+                    foreach (GallusFittings.ScupperCut cut in Root.GetComponentsInChildren<GallusFittings.ScupperCut>()) cut.OnEnable();
                 }
 
                 // her trim: rails and timbers in the trim's finish, her keel below the waterline in the bottom's
@@ -254,7 +263,7 @@ namespace GallusHoldFix
                     bool known = _kept.TryGetValue(r, out k);
                     Material first = known ? k.Mats[0] : r.sharedMaterial;
                     if (first == null || !first.name.StartsWith("GAL_deck")) continue;
-                    if (decks++ == 0) _deckFlat = GlossOf(first);
+                    if (decks++ == 0) _deckFlat = FlatOf(first);
                     Dress(r, null, wood != 0 && lv.Deck != null ? new[] { lv.Deck } : null, outside);
                 }
                 foreach (MeshRenderer r in Root.GetComponentsInChildren<MeshRenderer>(true))
@@ -335,7 +344,7 @@ namespace GallusHoldFix
                 Kept k;
                 if (_kept.TryGetValue(r, out k)) return k;
                 MeshFilter f = r.GetComponent<MeshFilter>();
-                k = new Kept { Filter = f, Mesh = f != null ? f.sharedMesh : null, Mats = r.sharedMaterials };
+                k = new Kept { Filter = f, Mesh = f != null ? GallusFittings.ScupperCut.Uncut(f.sharedMesh) : null, Mats = r.sharedMaterials };
                 _kept[r] = k;
                 return k;
             }
@@ -349,7 +358,7 @@ namespace GallusHoldFix
                 if (mesh != null) _made.Add(mesh);
                 Mesh m = k.Filter != null ? k.Filter.sharedMesh : null;
                 if (mesh != null) m = mesh;
-                else if (m != null && _made.Contains(m)) m = k.Mesh;
+                else if (m != null && _made.Contains(GallusFittings.ScupperCut.Uncut(m))) m = k.Mesh;
                 if (k.Filter != null && k.Filter.sharedMesh != m) k.Filter.sharedMesh = m;
                 int subs = tex != null ? (m != null ? Mathf.Max(1, m.subMeshCount) : tex.Length) : k.Mats.Length;
                 Material[] mats = new Material[subs];
@@ -364,12 +373,14 @@ namespace GallusHoldFix
 
             private Material Coated(Material src, string tex, float gloss)
             {
+                bool flat = gloss < 0f && src != null && GallusDress.GameMats.ContainsKey(src);   // her white ash or cedar uncoated
+                if (flat) gloss = FlatOf(src);
                 if (src == null || (tex == null && gloss < 0f)) return src;
                 string key = src.GetInstanceID() + "|" + tex + "|" + gloss.ToString("F3");
                 Material m;
                 if (_mats.TryGetValue(key, out m) && m != null) return m;
                 m = new Material(src);
-                m.name = "GAL_livery_" + (tex != null ? tex.Replace(".png", "").Replace("livery_", "") : "coat") + (gloss >= 0f ? "_coated" : "");
+                m.name = tex == null && flat ? src.name : "GAL_livery_" + (tex != null ? tex.Replace(".png", "").Replace("livery_", "") : "coat") + (gloss >= 0f && !flat ? "_coated" : "");
                 Texture2D t = tex != null ? Tex(tex, Log) : null;
                 float g = gloss >= 0f ? gloss : GlossOf(src);
                 if (t != null) GallusDress.Dress(m, t, g);

@@ -13,6 +13,7 @@ namespace GallusHoldFix
 
         private static readonly HashSet<int> _done = new HashSet<int>();
         internal static readonly List<Material> DeckMats = new List<Material>();
+        internal static readonly Dictionary<Material, Material> GameMats = new Dictionary<Material, Material>();   // each white ash and cedar material, and the game's own it was copied from
         private static Texture2D _deckTex, _liningTex;
         internal static MeshRenderer LiningRenderer;
         internal static int AxisL = 2, AxisB = 0;
@@ -83,6 +84,7 @@ namespace GallusHoldFix
                             ash = new Material(shared); ash.name = "GAL_deck_whiteash";
                             Dress(ash, _deckTex, deckGloss);
                             swap[shared] = ash; DeckMats.Add(ash);
+                            GameMats[ash] = shared;
                         }
                         mr.sharedMaterial = ash;
                         n++;
@@ -115,6 +117,7 @@ namespace GallusHoldFix
                         if (hullMat == null) hullMat = rend.sharedMaterial;
                         Material wood = new Material(hullMat); wood.name = "GAL_lining_cedar";
                         Dress(wood, _liningTex, liningGloss);
+                        GameMats[wood] = hullMat;
                         mr.sharedMaterials = new Material[] { wood, wood };
                         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                         mr.receiveShadows = true;

@@ -101,9 +101,14 @@ namespace GallusTests
             Assert.True(Part("GALLUS_TOPGALLANT_RAIL_WALK").gameObject.activeSelf);
             Assert.EndsWith("_scuppers", hull.sharedMesh.name);
             Assert.True(hull.sharedMesh.triangles.Length > asBuilt.triangles.Length);
+            // a livery bought meanwhile is charted from her uncut hull and cut in its turn
+            _s.Run("buy \"Wood and Paint\" 1");
+            Assert.Equal("GAL_hull_bilge_livery_scuppers", hull.sharedMesh.name);
             _s.Run("buy \"Deck Rail\" 0");
             Assert.False(Part("GALLUS_TOPGALLANT_RAIL").gameObject.activeSelf);
             Assert.False(Part("GALLUS_TOPGALLANT_RAIL_WALK").gameObject.activeSelf);
+            Assert.Equal("GAL_hull_bilge_livery", hull.sharedMesh.name);
+            _s.Run("buy \"Wood and Paint\" 0");
             Assert.Same(asBuilt, hull.sharedMesh);
         }
 

@@ -141,6 +141,7 @@ namespace GallusTests
             string load = _s.Run("load");
             Assert.Contains("SETUP pleasure stern hatch - 6 treads, stows under the hatch and works with it, walkable.", load);
             Assert.Contains("her stock stern stairs and the foot ramp put away", load);
+            Assert.Contains("GALLUS_LOFT_LADDER_BOW: inactive", _s.Run("show \"WALK GALLUS/SETUP pleasure/GALLUS_LOFT_LADDER_BOW\""));
             Func<string> pose = () => _s.Run("show GALLUS_LOFT_LADDER_STERN_UPPER").Split('\n').First(l => l.Contains("world:"));
             string stowed = pose();
             _s.Run("click GAL_P_aft_hatch");

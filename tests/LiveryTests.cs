@@ -61,6 +61,8 @@ namespace GallusTests
             {
                 Set("Size", "Enlarge the Gallus", "false");
                 Load();
+                Assert.Contains("standing 1.65 m", _s.Run("board"));
+                _s.Run("ashore");
                 Vector3 was = HullSize();
                 float mass = _s.Boat.GetComponent<Rigidbody>().mass;
                 Set("Size", "Enlarge the Gallus", "true");
@@ -85,6 +87,7 @@ namespace GallusTests
         public void EachLiveryAndCoatShowsOnHerAndTheWaterlineMovesAtOnce()
         {
             Load();
+            float none = Gloss(Seen("GAL_deck_main"), 0);   // no coat: the game's own sheen under her white ash
             string[] top = { "livery_cedar", "livery_cedar", "livery_oak", "livery_paint_black", "livery_cedar", "livery_paint_white", "livery_cedar_weathered", "livery_oak_weathered" };
             string[] bottom = { "livery_cedar", "livery_paint_white", "livery_oak", "livery_tar", "livery_tar", "livery_paint_white", "livery_cedar_weathered", "livery_tar" };
             for (int i = 1; i <= 8; i++)
@@ -97,6 +100,7 @@ namespace GallusTests
             _s.Run("buy \"Protective Coat\" \"Linseed Oil and Wax\"");
             Assert.Equal(0.25f, Gloss(Seen("GAL_hull"), 0), 3);
             Assert.Equal(0.3f, Gloss(Seen("GALLUS_LINING"), 0), 3);
+            Assert.NotEqual(none, Gloss(Seen("GAL_deck_main"), 0));
             _s.Run("buy \"Protective Coat\" \"Spar Marine Varnish\"");
             Assert.Equal(0.85f, Gloss(Seen("GAL_deck_main"), 0), 3);
 

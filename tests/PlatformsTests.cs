@@ -127,6 +127,13 @@ namespace GallusTests
             Cabin(true);
             Assert.Contains(_s.Log, l => l.EndsWith("Gallus platforms: chart desk as it was left (stage 2 of 4)."));
             Assert.Equal(180f, Turned("GALLUS_CHARTDESK_LEAF_HINGE_0"), 1);
+            // folded up on another cabin deck, this one's desk stands folded up too when it is shown again
+            _s.Run("buy Platforms \"Aft-Cabin Deck, Bare Forepeak\"");
+            _s.Run("click GALLUS_CHARTDESK");
+            _s.Run("click GALLUS_CHARTDESK");
+            _s.Run("buy Platforms \"Raised Aft-Cabin Deck\"");
+            _s.Run("frames 2");
+            Assert.Equal(0f, Turned("GALLUS_CHARTDESK_HINGE"), 1);
             _s.Run("set Fittings \"Chart desk position\" 0");
         }
 

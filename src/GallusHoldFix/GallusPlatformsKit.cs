@@ -479,13 +479,24 @@ namespace GallusHoldFix
             {
                 if (_leafT != null) return; // already started by an early click
                 _base = transform.localPosition;
-                if (stage < 0) stage = remember ? Mathf.Clamp(Saved(), 0, stages - 1) : 0;
-                _t = stage >= 1 ? 1f : 0f;
                 _leafT = new float[leaves != null ? leaves.Length : 0];
-                for (int i = 0; i < _leafT.Length; i++) _leafT[i] = stage >= LeafStage(i) ? 1f : 0f;
-                Pose();
+                Stand(remember ? Mathf.Clamp(Saved(), 0, stages - 1) : 0);
                 if (remember && GallusHoldFixPlugin.Log != null)
                     GallusHoldFixPlugin.Log.LogInfo("Gallus platforms: " + (Desk ? "chart desk" : "dash shelf") + " as it was left (stage " + stage + " of " + stages + ").");
+            }
+
+            // Shown again after another deck was fitted: it stands as the settings keep it.
+            private void OnEnable()
+            {
+                if (_leafT != null && remember) Stand(Mathf.Clamp(Saved(), 0, stages - 1));
+            }
+
+            private void Stand(int at)
+            {
+                stage = at;
+                _t = stage >= 1 ? 1f : 0f;
+                for (int i = 0; i < _leafT.Length; i++) _leafT[i] = stage >= LeafStage(i) ? 1f : 0f;
+                Pose();
             }
 
             private int Saved()
