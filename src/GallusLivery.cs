@@ -373,16 +373,15 @@ namespace GallusHoldFix
 
             private Material Coated(Material src, string tex, float gloss)
             {
-                bool flat = gloss < 0f && src != null && GallusDress.GameMats.ContainsKey(src);   // her white ash or cedar uncoated
-                if (flat) gloss = FlatOf(src);
-                if (src == null || (tex == null && gloss < 0f)) return src;
+                // her white ash and cedar uncoated: a copy in the game's own sheen
+                if (src == null || (tex == null && gloss < 0f && !GallusDress.GameMats.ContainsKey(src))) return src;
                 string key = src.GetInstanceID() + "|" + tex + "|" + gloss.ToString("F3");
                 Material m;
                 if (_mats.TryGetValue(key, out m) && m != null) return m;
                 m = new Material(src);
-                m.name = tex == null && flat ? src.name : "GAL_livery_" + (tex != null ? tex.Replace(".png", "").Replace("livery_", "") : "coat") + (gloss >= 0f && !flat ? "_coated" : "");
+                m.name = tex == null && gloss < 0f ? src.name : "GAL_livery_" + (tex != null ? tex.Replace(".png", "").Replace("livery_", "") : "coat") + (gloss >= 0f ? "_coated" : "");
                 Texture2D t = tex != null ? Tex(tex, Log) : null;
-                float g = gloss >= 0f ? gloss : GlossOf(src);
+                float g = gloss >= 0f ? gloss : FlatOf(src);
                 if (t != null) GallusDress.Dress(m, t, g);
                 else
                 {
