@@ -214,14 +214,8 @@ namespace GallusHoldFix
                 if (mr == null || GallusMesh.UnderWalk(mr.transform) || !IsSkylight(mr.gameObject.name)) continue;
                 MeshFilter mf = mr.GetComponent<MeshFilter>();
                 if (mf == null || mf.sharedMesh == null) continue;
-                Bounds b = mf.sharedMesh.bounds;
-                Vector3 lo = Vector3.one * float.MaxValue, hi = Vector3.one * float.MinValue;
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 c = new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
-                    Vector3 q = hull.transform.InverseTransformPoint(mr.transform.TransformPoint(c));
-                    lo = Vector3.Min(lo, q); hi = Vector3.Max(hi, q);
-                }
+                Bounds b = GallusDress.Bounds(hull.transform, mr.transform, mf.sharedMesh);
+                Vector3 lo = b.min, hi = b.max;
                 float mid = (lo.x + hi.x) * 0.5f;
                 if (mid < AftX1 || mid > ForeX0 || hi.z < DeckTop) continue;   // her stern windows and the like
                 sky.Add(mr);
@@ -364,8 +358,8 @@ namespace GallusHoldFix
             }
         }
 
-        // a lid's hinge at a point of the option's frame
-        private static Transform Hinge(Transform parent, string name, Vector3 at)
+        // a lid's hinge (or any holder) at a point of its parent's frame
+        internal static Transform Hinge(Transform parent, string name, Vector3 at)
         {
             var h = new GameObject(name) { layer = parent.gameObject.layer };
             h.transform.SetParent(parent, false);

@@ -296,14 +296,13 @@ namespace GallusHoldFix
             private GallusPlanks.Frame Frame(MeshFilter hull, out float depth)
             {
                 Kept k = Keep(hull.GetComponent<MeshRenderer>());
-                Bounds b = RootBounds(k.Mesh, hull.transform);
+                Bounds b = GallusDress.Bounds(Root, hull.transform, k.Mesh);
                 float bottom = b.min.y;
                 MeshRenderer trim = GallusMesh.SeenRenderer(Root, "GAL_trim");
                 MeshFilter tf = trim != null ? trim.GetComponent<MeshFilter>() : null;
                 if (tf != null && tf.sharedMesh != null)
                 {
-                    Mesh tm = _kept.ContainsKey(trim) ? _kept[trim].Mesh : tf.sharedMesh;
-                    bottom = Mathf.Min(bottom, RootBounds(tm, trim.transform).min.y);   // the bottom of her keel
+                    bottom = Mathf.Min(bottom, GallusDress.Bounds(Root, trim.transform, Keep(trim).Mesh).min.y);   // the bottom of her keel
                 }
                 GallusPlanks.Frame fr = new GallusPlanks.Frame();
                 fr.L = b.size.z >= b.size.x ? 2 : 0;
@@ -315,20 +314,6 @@ namespace GallusHoldFix
                 depth = b.max.y - bottom;
                 fr.wl = bottom + WaterlineShare * depth;
                 return fr;
-            }
-
-            private Bounds RootBounds(Mesh m, Transform t)
-            {
-                Bounds mb = m.bounds;
-                Bounds result = new Bounds();
-                for (int c = 0; c < 8; c++)
-                {
-                    Vector3 corner = mb.center + Vector3.Scale(mb.extents, new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f));
-                    Vector3 p = Root.InverseTransformPoint(t.TransformPoint(corner));
-                    if (c == 0) result = new Bounds(p, Vector3.zero);
-                    else result.Encapsulate(p);
-                }
-                return result;
             }
 
             // A mesh charted here for an earlier waterline or trim is let go.

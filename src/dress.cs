@@ -364,7 +364,7 @@ namespace GallusHoldFix
             return i;
         }
 
-        private static Bounds Bounds(Transform root, Transform t, Mesh m)
+        internal static Bounds Bounds(Transform root, Transform t, Mesh m)
         {
             Bounds mb = m.bounds;
             Bounds result = new Bounds();

@@ -138,25 +138,22 @@ namespace GallusHoldFix
             {
                 float side = e == 0 ? -1f : 1f;
                 Vector3 pivot = new Vector3(LockX0, side * lid(LockX0), TopZ);
-                GameObject line = new GameObject("GALLUS_STERNLOCKER_HINGELINE_" + e) { layer = locker.layer };
-                line.transform.SetParent(locker.transform, false);
-                line.transform.localPosition = pivot;
-                line.transform.localRotation = Quaternion.AngleAxis(Mathf.Atan2(side * (lid(LockX1) - lid(LockX0)), LockX1 - LockX0) * Mathf.Rad2Deg, Vector3.forward);
-                GameObject hinge = new GameObject("GALLUS_STERNLOCKER_HINGE_" + e) { layer = locker.layer };
-                hinge.transform.SetParent(line.transform, false);
+                Transform line = GallusCargoHatch.Hinge(locker.transform, "GALLUS_STERNLOCKER_HINGELINE_" + e, pivot);
+                line.localRotation = Quaternion.AngleAxis(Mathf.Atan2(side * (lid(LockX1) - lid(LockX0)), LockX1 - LockX0) * Mathf.Rad2Deg, Vector3.forward);
+                Transform hinge = GallusCargoHatch.Hinge(line, "GALLUS_STERNLOCKER_HINGE_" + e, Vector3.zero);
                 Parts leaf = new Parts();
                 Slab(leaf, LockX0 + 0.004f, LockX1 - 0.004f, x => side * 0.003f, x => side * (lid(x) - 0.003f), TopZ);
-                Quaternion back = Quaternion.Inverse(line.transform.localRotation);
+                Quaternion back = Quaternion.Inverse(line.localRotation);
                 for (int i = 0; i < leaf.P.Count; i++) { leaf.P[i] = back * (leaf.P[i] - pivot); leaf.N[i] = back * leaf.N[i]; }
                 GameObject leafObj = new GameObject("GALLUS_STERNLOCKER_LID_" + e) { layer = PointerLayer(locker.layer) };
-                leafObj.transform.SetParent(hinge.transform, false);
+                leafObj.transform.SetParent(hinge, false);
                 leafObj.AddComponent<MeshFilter>().sharedMesh = ToMesh(cabin.seen.name + "_sternlocker_" + e, leaf.P, leaf.N, leaf.U, leaf.T);
                 MeshRenderer mr = leafObj.AddComponent<MeshRenderer>();
                 if (wood != null) mr.sharedMaterial = wood;
                 GallusMesh.ClickBox(leafObj, GTreadT);
                 LockerButton button = leafObj.AddComponent<LockerButton>();
                 if (button != null) { button.lookText = ""; button.description = ""; button.fold = fold; buttons++; }
-                fold.hinges[e] = hinge.transform;
+                fold.hinges[e] = hinge;
                 fold.openAngles[e] = side > 0f ? -StoreOpen : StoreOpen;
             }
             float half = Mathf.Max(lid(LockX0), lid(LockX1));
@@ -204,16 +201,14 @@ namespace GallusHoldFix
             float hx = CabinX1 - 0.07f, zTop = TopZ + DeskUp0, y1 = -(GangOpen + GRailD), y0 = -Mathf.Min(0.82f / 1.236f - y1, hw(hx - 3f * D, zTop) - Leg), ym = (y0 + y1) * 0.5f;
             DeskFold desk = Fold(kit.desk.transform, "GALLUS_CHARTDESK_HINGE", new Vector3(hx, 0f, zTop), 4, -90f);
             desk.followHeight = true;
-            Transform down = new GameObject("GALLUS_CHARTDESK_DOWN").transform;
-            down.gameObject.layer = desk.gameObject.layer;
-            down.SetParent(desk.transform, false);
+            Transform down = GallusCargoHatch.Hinge(desk.transform, "GALLUS_CHARTDESK_DOWN", Vector3.zero);
             down.localRotation = Quaternion.AngleAxis(90f, Vector3.up);
             FoldBoard(desk, down, "GALLUS_CHARTDESK", new Vector3(-D, y0, -T), new Vector3(0f, y1, 0f), mahogany);
-            Transform leaf1 = Leaf(down, "GALLUS_CHARTDESK_LEAF_HINGE_0", new Vector3(-D, 0f, 0f));
+            Transform leaf1 = GallusCargoHatch.Hinge(down, "GALLUS_CHARTDESK_LEAF_HINGE_0", new Vector3(-D, 0f, 0f));
             FoldBoard(desk, leaf1, "GALLUS_CHARTDESK_LEAF_0", new Vector3(0f, y0, 0f), new Vector3(D, y1, T), mahogany);
-            Transform leaf2 = Leaf(leaf1, "GALLUS_CHARTDESK_LEAF_HINGE_1", new Vector3(D, 0f, T));
+            Transform leaf2 = GallusCargoHatch.Hinge(leaf1, "GALLUS_CHARTDESK_LEAF_HINGE_1", new Vector3(D, 0f, T));
             FoldBoard(desk, leaf2, "GALLUS_CHARTDESK_LEAF_1", new Vector3(-D, y0, 0f), new Vector3(-0.002f, ym - 0.001f, T), mahogany);
-            Transform leaf3 = Leaf(leaf1, "GALLUS_CHARTDESK_LEAF_HINGE_2", new Vector3(D, 0f, T));
+            Transform leaf3 = GallusCargoHatch.Hinge(leaf1, "GALLUS_CHARTDESK_LEAF_HINGE_2", new Vector3(D, 0f, T));
             FoldBoard(desk, leaf3, "GALLUS_CHARTDESK_LEAF_2", new Vector3(-D, ym + 0.001f, 0f), new Vector3(-0.002f, y1, T), mahogany);
             desk.leaves = new Transform[] { leaf1, leaf2, leaf3 };
             if (kit.deskWalk != null)
@@ -279,22 +274,11 @@ namespace GallusHoldFix
         // A fold's hinge under parent at pos.
         static DeskFold Fold(Transform parent, string name, Vector3 pos, int stages, float turn)
         {
-            GameObject hinge = new GameObject(name) { layer = parent.gameObject.layer };
-            hinge.transform.SetParent(parent, false);
-            hinge.transform.localPosition = pos;
-            DeskFold fold = hinge.AddComponent<DeskFold>();
+            DeskFold fold = GallusCargoHatch.Hinge(parent, name, pos).gameObject.AddComponent<DeskFold>();
             fold.stages = stages;
             fold.remember = true;
             fold.boardTurn = turn;
             return fold;
-        }
-
-        static Transform Leaf(Transform parent, string name, Vector3 pos)
-        {
-            Transform t = new GameObject(name) { layer = parent.gameObject.layer }.transform;
-            t.SetParent(parent, false);
-            t.localPosition = pos;
-            return t;
         }
 
         // One board of a fold between two corners, with its click box and button.
