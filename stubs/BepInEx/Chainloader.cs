@@ -58,7 +58,7 @@ namespace BepInEx.Bootstrap
                 try
                 {
                     GameObject go = new GameObject(next.Metadata.Name);
-                    next.Instance = (BaseUnityPlugin)go.AddComponent(found[next]);
+                    go.AddComponent(found[next]);   // the plugin's constructor sets next.Instance
                 }
                 catch (Exception e)
                 {

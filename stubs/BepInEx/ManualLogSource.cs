@@ -18,9 +18,6 @@ namespace BepInEx.Logging
 
     public partial class ManualLogSource
     {
-        // Stand-in only: every line written, by any source.
-        public static event Action<string> LineWritten;
-
         public string SourceName { get; }
 
         public ManualLogSource(string sourceName)
@@ -33,7 +30,6 @@ namespace BepInEx.Logging
         {
             string line = "[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data;
             Console.Out.WriteLine(line);
-            LineWritten?.Invoke(line);
         }
 
         public void LogFatal(object data) { Log(LogLevel.Fatal, data); }

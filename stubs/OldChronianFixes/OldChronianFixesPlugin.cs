@@ -23,7 +23,6 @@ namespace OldChronianFixes
             for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) != 0 ? hi.x : lo.x, (i & 2) != 0 ? hi.y : lo.y, (i & 4) != 0 ? hi.z : lo.z);
             box.vertices = v;
             box.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-            box.RecalculateBounds();
             body.AddComponent<MeshFilter>().sharedMesh = box;
             body.AddComponent<MeshRenderer>().sharedMaterial = new Material("bilge_pump");
         }

@@ -22,8 +22,6 @@ public static partial class GallusShip
     // Her hatch openings: x from, x to, half width.
     static readonly Vector3 Fore = new Vector3(3.46f, 4.54f, 0.43f), Aft = new Vector3(-3.63f, -2.50f, 0.46f), Sky = new Vector3(-1.1f, 0.1f, 0.45f);
 
-    static partial void AddMore(Transform model, Transform setup, Transform walk, Transform walkSetup);
-
     // A new Gallus, built whole under her inactive root, then woken and put in the world.
     public static Transform Spawn()
     {
@@ -96,8 +94,6 @@ public static partial class GallusShip
         }
         hung.SetActive(false);
         parts.availableParts.Add(new BoatPart { category = 1, activeOption = 0, partOptions = new List<BoatPartOption> { Option(none, "Mast Hammocks: None", 0, 0, 0), Option(hung, "Mast Hammocks", 30, 10, 12) } });
-
-        AddMore(model, setup, walk, walkSetup);
 
         root.SetActive(true);
         GameObject world = GameObject.Find("_shifting world") ?? new GameObject("_shifting world");
@@ -472,7 +468,6 @@ public static partial class GallusShip
             m.SetNormals(n);
             m.SetUVs(0, u);
             m.SetTriangles(t, 0);
-            m.RecalculateBounds();
             return m;
         }
     }

@@ -64,8 +64,7 @@ namespace UnityEngine
             name = "";
         }
 
-        // Stand-in only: settable, so that the stand-in game can ship an unreadable mesh.
-        public bool isReadable { get; set; } = true;
+        public bool isReadable { get; } = true;
 
         public IndexFormat indexFormat { get; set; }
 
@@ -324,11 +323,9 @@ namespace UnityEngine
         }
 
         // Stand-in only: a Standard-shader material of that name.
-        public Material(string name)
+        public Material(string name) : this(Shader.Find("Standard"))
         {
-            shader = Shader.Find("Standard");
             this.name = name;
-            renderQueue = 2000;
         }
 
         public Shader shader { get; set; }
@@ -504,8 +501,11 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1;
+            mipmapCount = mipChain ? Mips(width, height) : 1;
         }
+
+        // A full chain down to one pixel.
+        internal static int Mips(int width, int height) { return 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)); }
 
         public TextureFormat format { get; internal set; }
         public int mipmapCount { get; internal set; }
@@ -537,12 +537,12 @@ namespace UnityEngine
             tex.width = w;
             tex.height = h;
             tex.format = f;
-            if (tex.mipmapCount > 1) tex.mipmapCount = 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2));
+            if (tex.mipmapCount > 1) tex.mipmapCount = Texture2D.Mips(w, h);
             tex.isReadable = !markNonReadable;
             return true;
         }
 
-        private static int BigEndian(byte[] d, int at, int bytes)
+        internal static int BigEndian(byte[] d, int at, int bytes)
         {
             int v = 0;
             for (int i = 0; i < bytes; i++) v = (v << 8) | d[at + i];

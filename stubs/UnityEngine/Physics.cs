@@ -54,18 +54,6 @@ namespace UnityEngine
             return false;
         }
 
-        internal Bounds WorldBox(Bounds local)
-        {
-            Vector3 min = local.min, max = local.max;
-            var b = new Bounds(transform.TransformPoint(min), Vector3.zero);
-            for (int i = 1; i < 8; i++)
-            {
-                var p = new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z);
-                b.Encapsulate(transform.TransformPoint(p));
-            }
-            return b;
-        }
-
         // The point itself when inside the box (in its own frame), else the nearest point of the box.
         internal Vector3 ClosestOnBox(Bounds local, Vector3 position)
         {

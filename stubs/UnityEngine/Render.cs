@@ -44,12 +44,7 @@ namespace UnityEngine
             get
             {
                 var f = GetComponent<MeshFilter>();
-                var local = f != null && f.sharedMesh != null ? f.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
-                Vector3 min = local.min, max = local.max;
-                var b = new Bounds(transform.TransformPoint(min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z)));
-                return b;
+                return WorldBox(f != null && f.sharedMesh != null ? f.sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero));
             }
         }
     }

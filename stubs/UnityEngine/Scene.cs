@@ -291,6 +291,19 @@ namespace UnityEngine
         public GameObject gameObject { get { return owner; } }
         public Transform transform { get { return (object)owner != null ? owner.transform : null; } }
 
+        // Stand-in only: a box in its own frame, as a box in the world.
+        internal Bounds WorldBox(Bounds local)
+        {
+            Vector3 min = local.min, max = local.max;
+            var b = new Bounds(transform.TransformPoint(min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+            {
+                var p = new Vector3((i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z);
+                b.Encapsulate(transform.TransformPoint(p));
+            }
+            return b;
+        }
+
         internal override string GetName() { return (object)owner != null ? owner.name : base.GetName(); }
         internal override void SetName(string value) { if ((object)owner != null) owner.name = value; else base.SetName(value); }
 
@@ -676,12 +689,8 @@ namespace UnityEngine
         {
             get
             {
-                foreach (var g in GameObject.All)
-                {
-                    if (!Alive(g) || g.tag != "MainCamera" || !g.activeInHierarchy) continue;
-                    foreach (var c in g.components)
-                        if (c is Camera cam && Alive(cam) && cam.enabled) return cam;
-                }
+                foreach (var cam in FindObjectsOfType<Camera>())
+                    if (cam.enabled && cam.tag == "MainCamera") return cam;
                 return null;
             }
         }
@@ -705,10 +714,7 @@ namespace UnityEngine
             foreach (var b in live) if (b.Live) Messages.Send(b, "Update");
             foreach (var co in Coroutine.Running.ToArray())
                 if (co.Due) co.Step();
-            foreach (var g in GameObject.All.ToArray())
-                if (Object.Alive(g) && g.activeInHierarchy)
-                    foreach (var c in g.components.ToArray())
-                        if (c is ParticleSystem ps) ps.Age(Time.deltaTime);
+            foreach (var ps in Object.FindObjectsOfType<ParticleSystem>()) ps.Age(Time.deltaTime);
             foreach (var b in live) if (b.Live) Messages.Send(b, "LateUpdate");
             Camera.onPreCull?.Invoke(Camera.main);
             Object.FlushDestroyed();
@@ -729,10 +735,7 @@ namespace UnityEngine
         static List<Behaviour> Behaviours()
         {
             var list = new List<Behaviour>();
-            foreach (var g in GameObject.All.ToArray())
-                if (Object.Alive(g) && g.activeInHierarchy)
-                    foreach (var c in g.components)
-                        if (c is MonoBehaviour b && b.enabled) list.Add(b);
+            foreach (var b in Object.FindObjectsOfType<MonoBehaviour>()) if (b.enabled) list.Add(b);
             return list;
         }
     }

@@ -86,8 +86,8 @@ namespace UnityEngine
         // The family name (name id 1) from a TrueType or OpenType file's name table.
         static string Family(byte[] f)
         {
-            Func<int, int> u16 = i => (f[i] << 8) | f[i + 1];
-            Func<int, int> u32 = i => (f[i] << 24) | (f[i + 1] << 16) | (f[i + 2] << 8) | f[i + 3];
+            Func<int, int> u16 = i => ImageConversion.BigEndian(f, i, 2);
+            Func<int, int> u32 = i => ImageConversion.BigEndian(f, i, 4);
             int tables = u16(4);
             for (int t = 0; t < tables; t++)
             {
