@@ -28,7 +28,7 @@ namespace GallusHost
         public string ConfigFile { get; }
         public string BepInExRoot { get; }
         public List<string> Log { get; } = new List<string>();
-        public bool Disposed { get; private set; }
+        private bool _disposed;
 
         public Session() : this(null) { }
 
@@ -131,7 +131,7 @@ namespace GallusHost
                     Engine.RunFrame();
                     return "The body is " + (Body.isGrounded ? "on its feet" : "in the air") + "; height " + Body.height.ToString("F2") + " m.";
                 case "walk":
-                    Vector3 by = Point(a, 0);
+                    Vector3 by = Point(a);
                     int steps = Mathf.Max(1, Mathf.CeilToInt(by.magnitude / (1.5f * Time.deltaTime)));
                     OVRPlayerController driver = Body.GetComponent<OVRPlayerController>();
                     driver.Drive(by / (steps * Time.deltaTime));
@@ -139,12 +139,12 @@ namespace GallusHost
                     driver.Drive(Vector3.zero);
                     return "Walked " + steps + " frame(s); feet at " + Body.transform.position.ToString("F2") + ", body height " + Body.height.ToString("F2") + " m.";
                 case "moveboat":
-                    Vector3 shift = Point(a, 0);
+                    Vector3 shift = Point(a);
                     Loaded().position += shift;
                     Engine.RunFrame();
                     return "She is moved by " + shift.ToString("F2") + " to " + Boat.position.ToString("F2") + ".";
                 case "rain":
-                    Vector3 at = Point(a, 0);
+                    Vector3 at = Point(a);
                     Rain rain = UnityEngine.Object.FindObjectOfType<Rain>();
                     rain.Splash(at);
                     Engine.RunFrame();
@@ -236,10 +236,11 @@ namespace GallusHost
             crate.transform.position = col.bounds.center;
             crate.transform.localScale = Vector3.one * scale;
             crate.AddComponent<BoxCollider>();
-            crate.AddComponent<PickupableItem>().big = true;
+            PickupableItem item = crate.AddComponent<PickupableItem>();
+            item.big = true;
             PickupableItemCollisionChecker checker = crate.AddComponent<PickupableItemCollisionChecker>();
             checker.Touch(col);
-            pointer.PickUp(crate.GetComponent<PickupableItem>());
+            pointer.PickUp(item);
             Engine.RunFrame();
             Vector3 push = checker.decollisionVector, where = crate.transform.position;
             pointer.PickUp(null);
@@ -251,7 +252,6 @@ namespace GallusHost
         // What the player would see of an object.
         private static string Show(Transform t)
         {
-            CultureInfo c = CultureInfo.InvariantCulture;
             StringBuilder sb = new StringBuilder();
             GameObject go = t.gameObject;
             sb.AppendLine(go.name + ": " + (go.activeInHierarchy ? "active" : go.activeSelf ? "inactive (a parent is off)" : "inactive") + ", under '" + (t.parent != null ? t.parent.name : "-") + "'");
@@ -283,16 +283,15 @@ namespace GallusHost
 
         public void Dispose()
         {
-            if (Disposed) return;
-            Disposed = true;
+            if (_disposed) return;
+            _disposed = true;
             if (_current == this) _current = null;
             try
             {
                 // What the plugins did to the game and the scene goes, so another session starts clean.
                 new Harmony("gallus.host").UnpatchAll();
                 Camera.onPreCull = null;
-                foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.root).Distinct().ToList())
-                    UnityEngine.Object.DestroyImmediate(t.gameObject);
+                foreach (Transform t in Roots()) UnityEngine.Object.DestroyImmediate(t.gameObject);
             }
             finally
             {
@@ -337,10 +336,10 @@ namespace GallusHost
             return f;
         }
 
-        private static Vector3 Point(string[] a, int at)
+        private static Vector3 Point(string[] a)
         {
-            if (a.Length < at + 3) throw new Mistake("Three numbers are needed: X Y Z.");
-            return new Vector3(Number(a[at]), Number(a[at + 1]), Number(a[at + 2]));
+            if (a.Length < 3) throw new Mistake("Three numbers are needed: X Y Z.");
+            return new Vector3(Number(a[0]), Number(a[1]), Number(a[2]));
         }
 
         private static void Need(string[] a, int n, string form)
@@ -348,10 +347,16 @@ namespace GallusHost
             if (a.Length < n) throw new Mistake("Usage: " + form);
         }
 
+        // The roots of the scene's active objects.
+        private static List<Transform> Roots()
+        {
+            return UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.root).Distinct().ToList();
+        }
+
         // Every object in the scene, active or not, found from the roots of the active ones.
         private IEnumerable<Transform> All()
         {
-            foreach (Transform root in UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.root).Distinct().ToList())
+            foreach (Transform root in Roots())
                 foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
                     yield return t;
         }
@@ -371,7 +376,7 @@ namespace GallusHost
             return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
         }
 
-        private BaseUnityPlugin Plugin
+        public BaseUnityPlugin Plugin
         {
             get
             {

@@ -17,12 +17,6 @@ namespace GallusTests
             _s = fixture.Session;
         }
 
-        // A fresh Gallus (the host loads one at a time).
-        private void Load()
-        {
-            _s.Run("load");
-        }
-
         // Her part of that name, a shown one first (the options' lids share their names).
         private Transform Part(string name)
         {
@@ -39,7 +33,7 @@ namespace GallusTests
         [Fact]
         public void EachOptionShowsItsHatchAndNothingOfTheOthers()
         {
-            Load();
+            _s.Run("load");
             for (int k = 4; k >= 0; k--)
             {
                 Assert.Contains("Fitted", _s.Run("buy \"Cargo Hatch\" " + k));
@@ -54,7 +48,7 @@ namespace GallusTests
         [Fact]
         public void ClicksOpenAndShutTheLidsAndTheirWalkFollows()
         {
-            Load();
+            _s.Run("load");
             _s.Run("buy \"Cargo Hatch\" 1");
             GameObject shut = Part("cargo_hatch_1").Find("cargo_lids_shut").gameObject;
             _s.Run("click GALLUS_CARGO_LID_STBD");
@@ -69,7 +63,7 @@ namespace GallusTests
         [Fact]
         public void TheCanvasBattensTheRaisedHatchDownAndFreesIt()
         {
-            Load();
+            _s.Run("load");
             _s.Run("buy \"Cargo Hatch\" 2");
             _s.Run("click GALLUS_CARGO_LID_PORT");
             Assert.Contains("battened down", _s.Run("click GALLUS_CARGO_CANVAS_ROLL"));
@@ -85,7 +79,7 @@ namespace GallusTests
         [Fact]
         public void TheCompanionwayCarriesTheSternLadder()
         {
-            Load();
+            _s.Run("load");
             Transform ladder = Part("GALLUS_LOFT_LADDER_STERN");
             Assert.Contains("the stern ladder works through the companionway's lid", _s.Run("buy \"Cargo Hatch\" 4"));
             Assert.False(Part("GAL_P_aft_hatch").gameObject.activeSelf);
@@ -102,7 +96,7 @@ namespace GallusTests
         [Fact]
         public void TheDeckLockerPitIsCutWhereItsMembersSay()
         {
-            Load();
+            _s.Run("load");
             MeshFilter deck = Part("GAL_deck_main").GetComponent<MeshFilter>();
             MeshCollider walk = _s.Boat.GetComponentsInChildren<MeshCollider>(true).First(c => c.name == "GAL_deck_main");
             Mesh uncut = deck.sharedMesh;

@@ -31,11 +31,6 @@ namespace GallusTests
             return m.Invoke(target, args);
         }
 
-        internal static object Plugin
-        {
-            get { return Chainloader.PluginInfos[Session.Guid].Instance; }
-        }
-
         [Fact]
         public void LoadTrimsLaysTheRampAndLetsTheInteriorBoxPass()
         {
@@ -72,7 +67,7 @@ namespace GallusTests
             MeshCollider hatchbase = collider("GAL_aft_hatchbase", new[] { offPlane, high, low, wide });
             Mesh untouched = hatchbase.sharedMesh;
             int before = _s.Log.Count;
-            Call("GallusHoldFixPlugin", "Trim", Plugin, root.transform, walk.transform);
+            Call("GallusHoldFixPlugin", "Trim", _s.Plugin, root.transform, walk.transform);
             string said = string.Join("\n", _s.Log.Skip(before));
             Assert.Contains("'GAL_deck_tender' - 2 face(s) removed at the forward edge of the aft hatch opening (6 -> 4)", said);
             Assert.Equal(12, tender.sharedMesh.triangles.Length);

@@ -17,13 +17,6 @@ namespace GallusTests
             _s = fixture.Session;
         }
 
-        // A fresh Gallus (the host loads one at a time).
-        private Transform Load()
-        {
-            _s.Run("load");
-            return _s.Boat;
-        }
-
         private Renderer Seen(string name)
         {
             return _s.Boat.GetComponentsInChildren<Renderer>(true).First(r => r.name == name);
@@ -60,14 +53,14 @@ namespace GallusTests
             try
             {
                 Set("Size", "Enlarge the Gallus", "false");
-                Load();
+                _s.Run("load");
                 Assert.Contains("standing 1.65 m", _s.Run("board"));
                 _s.Run("ashore");
                 Vector3 was = HullSize();
                 float mass = _s.Boat.GetComponent<Rigidbody>().mass;
                 Set("Size", "Enlarge the Gallus", "true");
                 Set("Size", "Weight factor", "1.5");
-                Load();
+                _s.Run("load");
                 Vector3 now = HullSize();
                 Assert.Equal(1.2f, now.x / was.x, 3);
                 Assert.Equal(1.236f, now.y / was.y, 3);
@@ -86,7 +79,7 @@ namespace GallusTests
         [Fact]
         public void EachLiveryAndCoatShowsOnHerAndTheWaterlineMovesAtOnce()
         {
-            Load();
+            _s.Run("load");
             float none = Gloss(Seen("GAL_deck_main"), 0);   // no coat: the game's own sheen under her white ash
             string[] top = { "livery_cedar", "livery_cedar", "livery_oak", "livery_paint_black", "livery_cedar", "livery_paint_white", "livery_cedar_weathered", "livery_oak_weathered" };
             string[] bottom = { "livery_cedar", "livery_paint_white", "livery_oak", "livery_tar", "livery_tar", "livery_paint_white", "livery_cedar_weathered", "livery_tar" };
@@ -119,7 +112,7 @@ namespace GallusTests
         [Fact]
         public void TeakLiveryLaysTheDeckWithFlushHatchesAndLockers()
         {
-            Load();
+            _s.Run("load");
             try
             {
                 _s.Run("buy \"Wood and Paint\" \"A Cedar with oak trim\"");
@@ -155,17 +148,17 @@ namespace GallusTests
         public void WeightZeroGoesByHerVolume()
         {
             Set("Size", "Weight factor", "1");
-            Load();
+            _s.Run("load");
             float mass = _s.Boat.GetComponent<Rigidbody>().mass;
             Set("Size", "Weight factor", "0");
-            Load();
+            _s.Run("load");
             Assert.Equal(mass * 1.2f * 1.236f * 1.2f, _s.Boat.GetComponent<Rigidbody>().mass, 1);
         }
 
         [Fact]
         public void TarTakesNoCoat()
         {
-            Load();
+            _s.Run("load");
             float flat = Gloss(Seen("GAL_hull"), 0);
             _s.Run("buy \"Wood and Paint\" \"E Cedar over tar with red trim\"");
             _s.Run("buy \"Protective Coat\" \"Spar Marine Varnish\"");
@@ -178,7 +171,7 @@ namespace GallusTests
         [Fact]
         public void SpruceOnlyOffDefault()
         {
-            Load();
+            _s.Run("load");
             _s.Run("buy \"Protective Coat\" 1");
             Assert.Null(Tex(Seen("GAL_mast"), 0));
             _s.Run("buy \"Wood and Paint\" 1");

@@ -21,12 +21,6 @@ namespace GallusTests
             _s = fixture.Session;
         }
 
-        // A fresh Gallus (the host loads one at a time).
-        private void Load()
-        {
-            _s.Run("load");
-        }
-
         private Transform Part(string name, string under = "GALLUS_CABINDECK")
         {
             Transform layout = _s.Boat.GetComponentsInChildren<Transform>(true).First(t => t.name == under);
@@ -46,7 +40,7 @@ namespace GallusTests
         // The cabin deck with its bulkhead, and the desk when asked, bought.
         private void Cabin(bool desk)
         {
-            Load();
+            _s.Run("load");
             _s.Run("buy Platforms \"Raised Aft-Cabin Deck\"");
             _s.Run("buy \"Interior Bulkheads\" 1");
             if (desk) _s.Run("buy \"Chart Desk\" 1");
@@ -56,7 +50,7 @@ namespace GallusTests
         [Fact]
         public void EachBoughtOptionShowsOnlyItsLayoutSeenAndWalked()
         {
-            Load();
+            _s.Run("load");
             for (int k = Layouts.Length - 1; k >= 0; k--)
             {
                 Assert.Contains("Fitted", _s.Run("buy Platforms " + k));
@@ -85,7 +79,7 @@ namespace GallusTests
         [Fact]
         public void TheDeskNeedsTheBulkheadAndTheyAndTheShelvesNeedADeckThatCarriesThem()
         {
-            Load();
+            _s.Run("load");
             Assert.StartsWith("Refused", _s.Run("buy \"Chart Desk\" 1"));
             Assert.StartsWith("Refused", _s.Run("buy \"Interior Bulkheads\" 1"));
             Assert.StartsWith("Refused", _s.Run("buy \"Built-in Shelves\" 1"));
@@ -184,10 +178,9 @@ namespace GallusTests
         {
             _s.Run("set Fittings \"Cut-out steps\" true");
             _s.Run("set Fittings \"Storage ladder\" true");
-            int seen = _s.Log.Count;
-            Load();
+            string load = _s.Run("load");
             int faces = Part("GALLUS_CABINDECK_WALK", "BOAT GALLUS (Clone)").GetComponent<MeshCollider>().sharedMesh.triangles.Length;
-            Assert.Contains(_s.Log.Skip(seen), l => l.Contains("F1 Storage ladder is on: a fixed ladder of 2 tread(s)"));
+            Assert.Contains("F1 Storage ladder is on: a fixed ladder of 2 tread(s)", load);
             _s.Run("buy Platforms \"Raised Aft-Cabin Deck\"");
             Assert.True(Shown("GALLUS_CUTOUT_STEPS") && Shown("gallus_cutout_steps", "GALLUS_CABINDECK_WALK"));
             _s.Run("buy \"Interior Bulkheads\" 1");
@@ -195,9 +188,7 @@ namespace GallusTests
 
             _s.Run("set Fittings \"Cut-out steps\" false");
             _s.Run("set Fittings \"Storage ladder\" false");
-            seen = _s.Log.Count;
-            Load();
-            Assert.Contains(_s.Log.Skip(seen), l => l.Contains("no ladder under the storage hatch (F1 Storage ladder is off)"));
+            Assert.Contains("no ladder under the storage hatch (F1 Storage ladder is off)", _s.Run("load"));
             Assert.True(Part("GALLUS_CABINDECK_WALK", "BOAT GALLUS (Clone)").GetComponent<MeshCollider>().sharedMesh.triangles.Length < faces);
             Assert.DoesNotContain(_s.Boat.GetComponentsInChildren<Transform>(true), t => t.name == "GALLUS_CUTOUT_STEPS");
         }
