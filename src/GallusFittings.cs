@@ -190,11 +190,11 @@ namespace GallusHoldFix
 
         internal static void BuildRibs(Transform root, Transform walk, float spacing, int perBay, ManualLogSource log)
         {
-            LastStations = new List<float>();
             GallusMesh.Hull h;
             MeshFilter hull = HullOf(root, log, "ribs", out h);
             if (hull == null) return;
             if (hull.transform.Find("GALLUS_FRAMES") != null) return;
+            LastStations = new List<float>();
             Bounds b = hull.sharedMesh.bounds;
             List<Vector3> deck = DeckPoints(root, hull.transform, h.top);
             List<float> beams = Beams(deck);

@@ -97,7 +97,8 @@ namespace GallusHoldFix
                 for (int i = 0; i + 2 < idx.Length; i += 3)
                 {
                     int a = idx[i], b2 = idx[i + 1], c = idx[i + 2];
-                    tris.Add(a); tris.Add(b2); tris.Add(c);
+                    var dst = band[a] == 4 ? under : tris;
+                    dst.Add(a); dst.Add(b2); dst.Add(c);
                 }
             }
 
@@ -356,8 +357,8 @@ namespace GallusHoldFix
                 else if (r[i] > 0.75f) { highSum += h[i]; highN++; }
             }
 
-            // keep the direction only when the low end of the span sits higher on the hull
-            bool keep = lowN > 0 && highN > 0 && lowSum / lowN > highSum / highN;
+            // keep the direction only when the low end of the span sits lower on the hull
+            bool keep = lowN > 0 && highN > 0 && lowSum / lowN < highSum / highN;
             for (int i = 0; i < vc; i++) f[i] = keep ? r[i] : 1f - r[i];
             return f;
         }

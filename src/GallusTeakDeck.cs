@@ -91,7 +91,7 @@ namespace GallusHoldFix
                 return null;
             }
             t = new Texture2D(2, 2, TextureFormat.RGB24, true);
-            if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path))) return null;
+            if (!ImageConversion.LoadImage(t, File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(t); return null; }
             t.name = file;
             t.wrapMode = TextureWrapMode.Clamp;
             t.filterMode = FilterMode.Trilinear;
@@ -243,6 +243,7 @@ namespace GallusHoldFix
                     {
                         if (_lockers != null)
                         {
+                            foreach (MeshFilter f in _lockers.GetComponentsInChildren<MeshFilter>(true)) UnityEngine.Object.Destroy(f.sharedMesh);
                             UnityEngine.Object.Destroy(_lockers);
                             foreach (GameObject w in _lockWalk) if (w != null) UnityEngine.Object.Destroy(w);
                             _lockWalk.Clear();

@@ -193,13 +193,16 @@ namespace GallusHoldFix
             if (st != null)
                 foreach (float s in st)
                     if (s > xa && s < xb)
-                    {
-                        Leg1(p, s, y, zTop);
                         n++;
-                    }
-            if (n >= 2) return n;
-            Legs(p, xa, xb, y, zTop);
-            return 0;
+            if (n < 2)
+            {
+                Legs(p, xa, xb, y, zTop);
+                return 0;
+            }
+            foreach (float s in st)
+                if (s > xa && s < xb)
+                    Leg1(p, s, y, zTop);
+            return n;
         }
 
         // Upright board between two points, from zLo to zHi.

@@ -141,6 +141,9 @@ namespace GallusHoldFix
                 }
                 catch (IOException e)
                 {
+                    // the stock file back in its place if it was moved away, so the next start tries again
+                    if (!File.Exists(oldChronian) && File.Exists(oldChronian + ".orig.bak"))
+                        File.Copy(oldChronian + ".orig.bak", oldChronian);
                     log.LogWarning("[Readable Gallus] the '" + Ship + "' file could not "
                                    + "be replaced (" + e.Message + ") - something holds "
                                    + "it. Restart the game once and it will be done.");

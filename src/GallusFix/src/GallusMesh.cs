@@ -470,9 +470,9 @@ namespace GallusHoldFix
                         && Mathf.Abs(pp.y) + h <= hv + 0.0001f)
                         pts.Add(pp);
             pts.Sort((a, b) => a.x.CompareTo(b.x));
-            for (int i = pts.Count - 1; i > 0; i--)
+            for (int i = 1; i < pts.Count; i++)
                 if (pts[i].x - pts[i - 1].x < 2f * h)
-                    pts.RemoveAt(i);
+                    pts.RemoveAt(i--);
             Action<float, float, float, float> slab = (u0, u1, v0, v1) =>
             {
                 if (u1 - u0 < 0.002f || v1 - v0 < 0.002f) return;
@@ -671,7 +671,6 @@ namespace GallusHoldFix
             var holder = new GameObject(name);
             holder.layer = parent.gameObject.layer;
             holder.transform.SetParent(parent, false);
-            holder.AddComponent<OverlapGuard>();
             int wi = 0;
             foreach (Box bx in boxes)
             {
@@ -682,6 +681,7 @@ namespace GallusHoldFix
                     Vector3.Cross(bx.d, bx.a));
                 go.AddComponent<BoxCollider>().size = bx.h * 2f;
             }
+            holder.AddComponent<OverlapGuard>();
             return holder;
         }
 
@@ -1113,8 +1113,9 @@ namespace GallusHoldFix
             foreach (Vector3 p in m.vertices)
             {
                 Vector3 q = hullT.InverseTransformPoint(t.TransformPoint(p));
-                w.Append("v ").Append(q.x.ToString("F4")).Append(' ')
-                    .Append(q.y.ToString("F4")).Append(' ').Append(q.z.ToString("F4")).Append('\n');
+                w.Append("v ").Append(q.x.ToString("F4", System.Globalization.CultureInfo.InvariantCulture)).Append(' ')
+                    .Append(q.y.ToString("F4", System.Globalization.CultureInfo.InvariantCulture)).Append(' ')
+                    .Append(q.z.ToString("F4", System.Globalization.CultureInfo.InvariantCulture)).Append('\n');
             }
             for (int s = 0; s < m.subMeshCount; s++)
             {
