@@ -385,7 +385,7 @@ namespace GallusHoldFix
             {
                 if (!File.Exists(path)) { log.LogWarning("Gallus dress: texture missing - " + path); return null; }
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                if (!tex.LoadImage(File.ReadAllBytes(path), false)) { log.LogWarning("Gallus dress: could not read " + path); return null; }
+                if (!tex.LoadImage(File.ReadAllBytes(path), false)) { UnityEngine.Object.Destroy(tex); log.LogWarning("Gallus dress: could not read " + path); return null; }
                 tex.wrapMode = TextureWrapMode.Repeat;
                 tex.filterMode = FilterMode.Trilinear;
                 tex.anisoLevel = 8;
