@@ -102,8 +102,9 @@ namespace GallusTests
             Assert.NotEmpty(mesh.GetTriangles(4));   // her keel strips below the waterline
             // her outside topsides chart up her side: her sheer higher in the strakes than her waterline
             Vector3[] p = mesh.vertices, n = mesh.normals;
-            int[] outside = mesh.GetTriangles(0).Where(i => n[i].y * Mathf.Sign(p[i].y) > 0.9f).ToArray();
-            Assert.True(mesh.uv[outside.OrderBy(i => p[i].z).Last()].y > mesh.uv[outside.OrderBy(i => p[i].z).First()].y);
+            Vector2[] uv = mesh.uv;
+            int[] outside = mesh.GetTriangles(0).Where(i => n[i].y * Mathf.Sign(p[i].y) > 0.9f).OrderBy(i => p[i].z).ToArray();
+            Assert.True(uv[outside.Last()].y > uv[outside.First()].y);
             try
             {
                 Set("Finish", "Waterline height", "0.7");

@@ -188,21 +188,19 @@ namespace GallusHoldFix
         // Posts at the hull's frame stations inside (xa, xb); evenly spaced posts when fewer than two fall there.
         static int FrameLegs(Parts p, float xa, float xb, float y, float zTop)
         {
-            int n = 0;
+            var inside = new List<float>();
             var st = GallusFittings.LastStations;
             if (st != null)
                 foreach (float s in st)
                     if (s > xa && s < xb)
-                        n++;
-            if (n < 2)
+                        inside.Add(s);
+            if (inside.Count >= 2)
             {
-                Legs(p, xa, xb, y, zTop);
-                return 0;
+                foreach (float s in inside) Leg1(p, s, y, zTop);
+                return inside.Count;
             }
-            foreach (float s in st)
-                if (s > xa && s < xb)
-                    Leg1(p, s, y, zTop);
-            return n;
+            Legs(p, xa, xb, y, zTop);
+            return 0;
         }
 
         // Upright board between two points, from zLo to zHi.
