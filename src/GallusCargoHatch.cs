@@ -28,7 +28,7 @@ namespace GallusHoldFix
         private const float Plank = 0.04f;
         // her skylight's opening, when her skylight is not found to measure
         private const float SkyX0 = -1.1f, SkyX1 = 0.1f, SkyHalf = 0.45f;
-        // the aft hatch that the companionway stands over
+        // the aft hatch that the companionway stands over, and the after end of her fore hatch
         private const float AftX0 = -3.63f, AftX1 = -2.5f, ForeX0 = 3.46f;
         // her stern deck locker pit: its after end (GallusTeakDeck's LX0) and its forward end, small and large
         private const float PitX0 = -5.99f, PitSmallX1 = -4.85f, PitLargeX1 = -4.168f;
@@ -111,9 +111,8 @@ namespace GallusHoldFix
                     foreach (MeshCollider mc in rw.GetComponentsInChildren<MeshCollider>(true))
                     {
                         if (mc == null || mc.sharedMesh == null || !mc.sharedMesh.name.StartsWith("GAL_deck")) continue;
-                        int n;
                         Mesh m = Recut(mc.GetInstanceID(), mc.sharedMesh, hole,
-                            mc.transform.worldToLocalMatrix * wh.transform.localToWorldMatrix, kx, ky, out n);
+                            mc.transform.worldToLocalMatrix * wh.transform.localToWorldMatrix, kx, ky, out _);
                         if (m != mc.sharedMesh) { mc.sharedMesh = null; mc.sharedMesh = m; walks++; }
                     }
                 Say(hole == null
@@ -163,10 +162,10 @@ namespace GallusHoldFix
         }
 
         // Her deck beams' material, and a point of its picture in their plain brown.
-        internal static bool BeamWood(Transform root, out Material mat, out Vector2 uvScale)
+        internal static bool BeamWood(Transform root, out Material mat, out Vector2 uvPoint)
         {
             mat = null;
-            uvScale = new Vector2(0.5f, 0.5f);
+            uvPoint = new Vector2(0.5f, 0.5f);
             if (root == null) return false;
             foreach (MeshRenderer mr in root.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -181,7 +180,7 @@ namespace GallusHoldFix
                     Vector2[] uv = mf.sharedMesh.uv;
                     int[] t = mf.sharedMesh.triangles;
                     if (uv != null && t != null && t.Length >= 3 && uv.Length > 0)
-                        uvScale = (uv[t[0]] + uv[t[1]] + uv[t[2]]) / 3f;
+                        uvPoint = (uv[t[0]] + uv[t[1]] + uv[t[2]]) / 3f;
                 }
                 return true;
             }
@@ -268,7 +267,7 @@ namespace GallusHoldFix
                     if (k == 1) Barred(o);
                     else if (k == 2) Raised(o);
                     else if (k == 3) House(o, at.x0 - 0.25f, false);
-                    else if (k == 4) { House(o, AftX1 + 0.05f, true); watch.companion = Companionway(o); }
+                    else if (k == BigHouse) { House(o, AftX1 + 0.05f, true); watch.companion = Companionway(o); }
                     lids += o.lids;
                 }
                 catch (Exception e)
@@ -409,10 +408,10 @@ namespace GallusHoldFix
             Spot s = o.at;
             const float t = 0.05f, leafT = 0.035f;
             float top = s.deck + 0.15f;
-            var fixd = new Piece();
-            Coaming(fixd, s, t, top);
-            fixd.Wood(new Vector3(s.x0 - t, -0.02f, top), new Vector3(s.x1 + t, 0.02f, top + leafT));   // the ridge bar
-            Fixed(o, fixd, "GALLUS_CARGO_COAMING");
+            var fixedPiece = new Piece();
+            Coaming(fixedPiece, s, t, top);
+            fixedPiece.Wood(new Vector3(s.x0 - t, -0.02f, top), new Vector3(s.x1 + t, 0.02f, top + leafT));   // the ridge bar
+            Fixed(o, fixedPiece, "GALLUS_CARGO_COAMING");
             LidFold fold = o.seen.gameObject.AddComponent<LidFold>();
             fold.hinges = new Transform[2];
             fold.openAngles = new float[2];
@@ -453,9 +452,9 @@ namespace GallusHoldFix
             Spot s = o.at;
             const float t = 0.06f, leafT = 0.04f;
             float top = s.deck + 0.3f;
-            var fixd = new Piece();
-            Coaming(fixd, s, t, top);
-            Fixed(o, fixd, "GALLUS_CARGO_COAMING");
+            var fixedPiece = new Piece();
+            Coaming(fixedPiece, s, t, top);
+            Fixed(o, fixedPiece, "GALLUS_CARGO_COAMING");
             LidFold fold = o.seen.gameObject.AddComponent<LidFold>();
             fold.hinges = new Transform[2];
             fold.openAngles = new float[2];
@@ -538,22 +537,22 @@ namespace GallusHoldFix
             const float t = 0.05f, leafT = 0.03f;
             float hx1 = s.x1 + 0.25f, hw = Mathf.Max(s.half + 0.25f, CompHalf + 0.1f), z0 = s.deck - 0.03f, roof = s.deck + 0.5f;
             float door = joined ? CompHalf : 0f;   // the companionway's width, open in the after wall
-            var fixd = new Piece();
-            fixd.Wood(new Vector3(hx1 - t, -hw, z0), new Vector3(hx1, hw, roof));
+            var fixedPiece = new Piece();
+            fixedPiece.Wood(new Vector3(hx1 - t, -hw, z0), new Vector3(hx1, hw, roof));
             foreach (float side in new[] { -1f, 1f })
             {
-                fixd.Wood(new Vector3(hx0, side > 0f ? hw - t : -hw, z0), new Vector3(hx1, side > 0f ? hw : -hw + t, roof));
-                fixd.Wood(new Vector3(hx0, side > 0f ? door : -hw, z0), new Vector3(hx0 + t, side > 0f ? hw : -door, roof));
+                fixedPiece.Wood(new Vector3(hx0, side > 0f ? hw - t : -hw, z0), new Vector3(hx1, side > 0f ? hw : -hw + t, roof));
+                fixedPiece.Wood(new Vector3(hx0, side > 0f ? door : -hw, z0), new Vector3(hx0 + t, side > 0f ? hw : -door, roof));
                 // the roof beside the opening
                 GallusMesh.Box r = GallusMesh.Aligned(new Vector3(s.x0, side > 0f ? s.half : -hw, roof), new Vector3(s.x1, side > 0f ? hw : -s.half, roof + 0.04f));
-                GallusMesh.AddBox(fixd.plain, r); fixd.walk.Add(r);
+                GallusMesh.AddBox(fixedPiece.plain, r); fixedPiece.walk.Add(r);
             }
             foreach (GallusMesh.Box r in new[] { GallusMesh.Aligned(new Vector3(hx0, -hw, roof), new Vector3(s.x0, hw, roof + 0.04f)),
                          GallusMesh.Aligned(new Vector3(s.x1, -hw, roof), new Vector3(hx1, hw, roof + 0.04f)) })
-            { GallusMesh.AddBox(fixd.plain, r); fixd.walk.Add(r); }
+            { GallusMesh.AddBox(fixedPiece.plain, r); fixedPiece.walk.Add(r); }
             var lip = new Spot { x0 = s.x0, x1 = s.x1, half = s.half, deck = roof + 0.03f };
-            Coaming(fixd, lip, 0.04f, roof + 0.1f);
-            Fixed(o, fixd, joined ? "GALLUS_CARGO_BIG_HOUSE" : "GALLUS_CARGO_HOUSE");
+            Coaming(fixedPiece, lip, 0.04f, roof + 0.1f);
+            Fixed(o, fixedPiece, joined ? "GALLUS_CARGO_BIG_HOUSE" : "GALLUS_CARGO_HOUSE");
             LidFold fold = o.seen.gameObject.AddComponent<LidFold>();
             fold.hinges = new Transform[2];
             fold.openAngles = new float[2];
@@ -588,19 +587,19 @@ namespace GallusHoldFix
             Spot s = o.at;
             const float t = 0.05f;
             float cx1 = AftX1 + 0.05f, z0 = s.deck - 0.03f, roof = s.deck + 0.5f;
-            var fixd = new Piece();
+            var fixedPiece = new Piece();
             foreach (float side in new[] { -1f, 1f })
             {
-                fixd.Wood(new Vector3(CompX0, side > 0f ? CompHalf - t : -CompHalf, z0), new Vector3(cx1, side > 0f ? CompHalf : -CompHalf + t, roof));
-                fixd.Wood(new Vector3(CompX0, side > 0f ? CompDoor : -CompHalf, z0), new Vector3(CompX0 + t, side > 0f ? CompHalf : -CompDoor, roof));
+                fixedPiece.Wood(new Vector3(CompX0, side > 0f ? CompHalf - t : -CompHalf, z0), new Vector3(cx1, side > 0f ? CompHalf : -CompHalf + t, roof));
+                fixedPiece.Wood(new Vector3(CompX0, side > 0f ? CompDoor : -CompHalf, z0), new Vector3(CompX0 + t, side > 0f ? CompHalf : -CompDoor, roof));
                 GallusMesh.Box r = GallusMesh.Aligned(new Vector3(CompX0, side > 0f ? CompDoor + 0.05f : -CompHalf, roof),
                     new Vector3(CompHood, side > 0f ? CompHalf : -CompDoor - 0.05f, roof + 0.04f));
-                GallusMesh.AddBox(fixd.plain, r); fixd.walk.Add(r);
+                GallusMesh.AddBox(fixedPiece.plain, r); fixedPiece.walk.Add(r);
             }
             // the hood, rounded over by a second board
-            fixd.Wood(new Vector3(CompHood, -CompHalf, roof), new Vector3(cx1, CompHalf, roof + 0.04f));
-            fixd.Wood(new Vector3(CompHood, -CompHalf + 0.06f, roof + 0.04f), new Vector3(cx1, CompHalf - 0.06f, roof + 0.1f));
-            Fixed(o, fixd, "GALLUS_COMPANIONWAY");
+            fixedPiece.Wood(new Vector3(CompHood, -CompHalf, roof), new Vector3(cx1, CompHalf, roof + 0.04f));
+            fixedPiece.Wood(new Vector3(CompHood, -CompHalf + 0.06f, roof + 0.04f), new Vector3(cx1, CompHalf - 0.06f, roof + 0.1f));
+            Fixed(o, fixedPiece, "GALLUS_COMPANIONWAY");
             LidFold fold = o.seen.gameObject.AddComponent<LidFold>();
             Vector3 hp = new Vector3(CompHood, 0f, roof + 0.08f);
             Transform h = Hinge(o.seen, "GALLUS_COMPANIONWAY_HINGE", hp);
