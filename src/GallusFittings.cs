@@ -462,17 +462,17 @@ namespace GallusHoldFix
             };
             Parts rope = new Parts { uvScale = 0.3f };
             for (int i = 0; i < net.Length; i++)
-                GallusMesh.AddRope(rope, new Vector3(net[i].x, net[i].y, z), new Vector3(net[(i + 1) % 4].x, net[(i + 1) % 4].y, z), 0.012f);
-            int meshes = 0;
+                GallusMesh.AddRope(rope, new Vector3(net[i].x, net[i].y, z), new Vector3(net[(i + 1) % net.Length].x, net[(i + 1) % net.Length].y, z), 0.012f);
+            int lines = 0;
             for (float x = boomX + 0.12f; x < tipX; x += 0.12f)
             {
                 float y0, y1;
-                if (Span(net, x, true, out y0, out y1)) { GallusMesh.AddRope(rope, new Vector3(x, y0, z), new Vector3(x, y1, z), 0.005f); meshes++; }
+                if (Span(net, x, true, out y0, out y1)) { GallusMesh.AddRope(rope, new Vector3(x, y0, z), new Vector3(x, y1, z), 0.005f); lines++; }
             }
             for (float y = beside.y - reach + 0.12f; y < 0f; y += 0.12f)
             {
                 float x0, x1;
-                if (Span(net, y, false, out x0, out x1)) { GallusMesh.AddRope(rope, new Vector3(x0, y, z), new Vector3(x1, y, z), 0.005f); meshes++; }
+                if (Span(net, y, false, out x0, out x1)) { GallusMesh.AddRope(rope, new Vector3(x0, y, z), new Vector3(x1, y, z), 0.005f); lines++; }
             }
             Parts spar = new Parts { uvScale = 0.6f };
             GallusMesh.AddTube(spar, new Vector3(boomX, beside.y + 0.05f, z), new Vector3(boomX, beside.y - reach - 0.05f, z), 0.03f, 8);
@@ -486,7 +486,7 @@ namespace GallusHoldFix
             GameObject walkCopy = Keep(_nets, root, seen, walk, w => GallusMesh.WalkMesh(w, "GALLUS_BOWSPRIT_NETTING_WALK", floor, null));
             log.LogInfo("Gallus netting: '" + root.name + "' a net on her larboard bow from the stem to the bowsprit's tip ("
                 + (tipX - stem.x).ToString("F2") + " m) and a whisker boom " + reach.ToString("F2") + " m out, level with her rail at z "
-                + z.ToString("F2") + ", " + meshes + " lines across" + (walkCopy != null ? ", walkable" : "") + "; fitted when bought.");
+                + z.ToString("F2") + ", " + lines + " lines across" + (walkCopy != null ? ", walkable" : "") + "; fitted when bought.");
         }
 
         // Where a line across a convex outline enters and leaves it: at x = c (alongX) or y = c.
@@ -569,7 +569,7 @@ namespace GallusHoldFix
         // ---------------------------------------------------------------- the shipyard
 
         // The part's options, each hidden until bought; the first (as built) fitted.
-        static void Offer(Transform root, Transform boat, BoatCustomParts cp, string part, string[] names, GameObject[] seen, GameObject[] walk, int[] price, ManualLogSource log, string log0)
+        static void Offer(Transform root, Transform boat, BoatCustomParts cp, string part, string[] names, GameObject[] seen, GameObject[] walk, int[] price, ManualLogSource log, string logPrefix)
         {
             List<BoatPartOption> options = new List<BoatPartOption>();
             for (int i = 0; i < names.Length; i++)
@@ -586,7 +586,7 @@ namespace GallusHoldFix
             cp.availableParts.Add(new BoatPart { category = 1, activeOption = 0, partOptions = options });
             seen[0].SetActive(true);
             if (walk[0] != null) walk[0].SetActive(true);
-            log.LogInfo(log0 + "'" + root.name + "' offers '" + part + "' (part " + (cp.availableParts.Count - 1) + ": " + string.Join(", ", names) + ") in the shipyard.");
+            log.LogInfo(logPrefix + "'" + root.name + "' offers '" + part + "' (part " + (cp.availableParts.Count - 1) + ": " + string.Join(", ", names) + ") in the shipyard.");
         }
 
         internal static void Register(Transform root, Transform boat, Transform walk, ManualLogSource log, string pluginDir,

@@ -218,9 +218,8 @@ namespace GallusHoldFix
                     {
                         if (_trim == null || _trimWl != fr.wl || _trimPainted != lv.Painted)
                         {
-                            int moved = 0;
                             Forget(_trim);
-                            _trim = lv.Painted ? GallusPlanks.Trim(k.Mesh, trimR.transform, Root, fr, KeelHalf, out moved)
+                            _trim = lv.Painted ? GallusPlanks.Trim(k.Mesh, trimR.transform, Root, fr, KeelHalf, out _)
                                                : GallusPlanks.TrimTimber(k.Mesh, trimR.transform, Root, fr, KeelHalf);
                             _trimWl = fr.wl; _trimPainted = lv.Painted;
                         }
