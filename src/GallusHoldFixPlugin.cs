@@ -1350,7 +1350,7 @@ namespace GallusHoldFix
                 else _wallHits++;
                 string tri = "";
                 RaycastHit rh;
-                if ((hit.collider as MeshCollider) != null && hit.collider.Raycast(new Ray(hit.point + hit.normal * 0.05f, -hit.normal), out rh, 0.2f) && rh.triangleIndex >= 0)
+                if (hit.collider is MeshCollider && hit.collider.Raycast(new Ray(hit.point + hit.normal * 0.05f, -hit.normal), out rh, 0.2f) && rh.triangleIndex >= 0)
                     tri = " triangle " + rh.triangleIndex;
                 string key = hit.collider.GetInstanceID() + tri + (floor ? "F" : "W");
                 if (!_seen.Add(key)) return;

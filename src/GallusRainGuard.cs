@@ -54,8 +54,8 @@ namespace GallusHoldFix
                 {
                     if (c == null || !c.name.StartsWith("interior_trigger")) continue;
                     // non-convex mesh colliders are skipped
-                    var mesh = c as MeshCollider;
-                    if (mesh == null || mesh.convex) { _inside = c; break; }
+                    var meshCol = c as MeshCollider;
+                    if (meshCol == null || meshCol.convex) { _inside = c; break; }
                 }
             }
             if (_splash == null)
