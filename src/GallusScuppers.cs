@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -10,7 +8,7 @@ namespace GallusHoldFix
     static class GallusScuppers
     {
         internal const float Every = 2f;       // spacing of relief ports along the side, metres
-        internal const float Len = 0.30f;      // minimum deck half-breadth for a port, metres
+        internal const float MinHalfBreadth = 0.30f;      // minimum deck half-breadth for a port, metres
         internal const float Tall = 0.09f;     // height of the opening, metres
         internal const float Lip = 0.01f;      // the opening's floor is the laid deck plus this
 
@@ -35,7 +33,7 @@ namespace GallusHoldFix
                     float cap = 0f;                                     // widest deck half-breadth near this station
                     foreach (Vector3 p in deck)
                         if (p.y * side > 0f && Mathf.Abs(p.x - x) < 0.5f) cap = Mathf.Max(cap, Mathf.Abs(p.y));
-                    if (cap < Len) continue;
+                    if (cap < MinHalfBreadth) continue;
                     float outer = float.MinValue;                       // deck height at the side
                     foreach (Vector3 p in deck)
                         if (p.y * side > 0f && Mathf.Abs(p.x - x) < 0.5f && Mathf.Abs(p.y) > cap - 0.15f) outer = Mathf.Max(outer, p.z);
@@ -46,7 +44,7 @@ namespace GallusHoldFix
             return holes;
         }
 
-        // Rectangular clip of the hull faces on the hole's side that lie further outboard than Len.
+        // Rectangular clip of the hull faces on the hole's side that lie further outboard than MinHalfBreadth.
         internal static Mesh Cut(Mesh src, List<Hole> holes, out int cutFaces)
         {
             cutFaces = 0;
@@ -58,7 +56,6 @@ namespace GallusHoldFix
             for (int s = 0; s < src.subMeshCount; s++) tris.Add(src.GetTriangles(s));
             foreach (Hole h in holes)
             {
-                Hole hh = h;
                 for (int m = 0; m < tris.Count; m++)
                 {
                     int[] t = tris[m];
@@ -67,16 +64,16 @@ namespace GallusHoldFix
                     {
                         Vector3 a = P[t[i]], b = P[t[i + 1]], c = P[t[i + 2]];
                         float cy = (a.y + b.y + c.y) / 3f;
-                        bool inBox = cy * hh.side > 0f && Mathf.Abs(cy) > Len
-                            && Mathf.Max(a.x, Mathf.Max(b.x, c.x)) > hh.x0 && Mathf.Min(a.x, Mathf.Min(b.x, c.x)) < hh.x1
-                            && Mathf.Max(a.z, Mathf.Max(b.z, c.z)) > hh.z0 && Mathf.Min(a.z, Mathf.Min(b.z, c.z)) < hh.z1;
+                        bool inBox = cy * h.side > 0f && Mathf.Abs(cy) > MinHalfBreadth
+                            && Mathf.Max(a.x, Mathf.Max(b.x, c.x)) > h.x0 && Mathf.Min(a.x, Mathf.Min(b.x, c.x)) < h.x1
+                            && Mathf.Max(a.z, Mathf.Max(b.z, c.z)) > h.z0 && Mathf.Min(a.z, Mathf.Min(b.z, c.z)) < h.z1;
                         if (!inBox) { keep.Add(t[i]); keep.Add(t[i + 1]); keep.Add(t[i + 2]); continue; }
                         cutFaces++;
                         List<V> poly = new List<V> { At(P, N, U, t[i]), At(P, N, U, t[i + 1]), At(P, N, U, t[i + 2]) };
-                        Emit(Clip(poly, v => hh.x0 - v.p.x), P, N, U, keep);    // before x0
-                        Emit(Clip(poly, v => v.p.x - hh.x1), P, N, U, keep);    // beyond x1
-                        Emit(Clip(Clip(Clip(poly, v => v.p.x - hh.x0), v => hh.x1 - v.p.x), v => hh.z0 - v.p.z), P, N, U, keep);   // below the opening
-                        Emit(Clip(Clip(Clip(poly, v => v.p.x - hh.x0), v => hh.x1 - v.p.x), v => v.p.z - hh.z1), P, N, U, keep);   // above it
+                        Emit(Clip(poly, v => h.x0 - v.p.x), P, N, U, keep);    // before x0
+                        Emit(Clip(poly, v => v.p.x - h.x1), P, N, U, keep);    // beyond x1
+                        Emit(Clip(Clip(Clip(poly, v => v.p.x - h.x0), v => h.x1 - v.p.x), v => h.z0 - v.p.z), P, N, U, keep);   // below the opening
+                        Emit(Clip(Clip(Clip(poly, v => v.p.x - h.x0), v => h.x1 - v.p.x), v => v.p.z - h.z1), P, N, U, keep);   // above it
                     }
                     tris[m] = keep.ToArray();
                 }
@@ -87,8 +84,7 @@ namespace GallusHoldFix
             o.subMeshCount = tris.Count;
             for (int m = 0; m < tris.Count; m++) o.SetTriangles(tris[m], m);
             o.RecalculateBounds();
-            bool hasTan = src.tangents != null && src.tangents.Length == vp.Length;
-            if (hasTan) o.RecalculateTangents();
+            if (src.tangents != null && src.tangents.Length == vp.Length) o.RecalculateTangents();
             return o;
         }
 
@@ -238,8 +234,8 @@ namespace GallusHoldFix
         }
         static void Quad(GallusMesh.Parts p, Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 centre)
         {
-            Vector3 n = (a + b + c + d) * 0.25f;
-            GallusFittings.FaceToward(p, a, b, c, d, centre - n, p.uvScale);
+            Vector3 mid = (a + b + c + d) * 0.25f;
+            GallusFittings.FaceToward(p, a, b, c, d, centre - mid, p.uvScale);
         }
     }
 }
