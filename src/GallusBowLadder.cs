@@ -58,10 +58,10 @@ namespace GallusHoldFix {
 		}
 
 		static GPButtonTrapdoor Hatch(Transform setup, string key) {
-			string va = setup.name.EndsWith("pleasure") ? "_P_" : setup.name.EndsWith("fisher") ? "_F_" : "";
+			string variant = setup.name.EndsWith("pleasure") ? "_P_" : setup.name.EndsWith("fisher") ? "_F_" : "";
 			foreach (GPButtonTrapdoor t in setup.root.GetComponentsInChildren<GPButtonTrapdoor>(true)) {
 				if (t == null || !t.gameObject.name.Contains(key)) continue;
-				if (va != "" && !t.gameObject.name.Contains(va)) continue; // the setup's own variant only
+				if (variant != "" && !t.gameObject.name.Contains(variant)) continue; // the setup's own variant only
 				return t;
 			}
 			return null;
@@ -72,7 +72,7 @@ namespace GallusHoldFix {
 			foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) {
 				if (!t.name.StartsWith("SETUP ")) continue;
 				bool inWalk = false;
-				for (Transform p = t; p != null; p = p.transform.parent) if (p.name.StartsWith("WALK ")) inWalk = true;
+				for (Transform p = t; p != null; p = p.parent) if (p.name.StartsWith("WALK ")) inWalk = true;
 				if (!inWalk) ss.Add(t);
 			}
 			return ss;
@@ -108,12 +108,12 @@ namespace GallusHoldFix {
 			List<Box> bs = new List<Box>();
 			Vector3 a = Along(sp), d = Depth(sp), up = new Vector3(0f, 1f, 0f);
 			Vector3 p0 = sp.foot + (sp.top - sp.foot) * s0, p1 = sp.foot + (sp.top - sp.foot) * s1;
-			float length = (p1 - p0).magnitude * 0.5f;
+			float halfLength = (p1 - p0).magnitude * 0.5f;
 
 			// the two stringers, on the visible copy only, unless left out
 			if (!forWalk && rails) foreach (float side in new[] { -1f, 1f }) {
 				bs.Add(new Box { c = (p0 + p1) * 0.5f + up * (side * (sp.half + RailT * 0.5f)),
-					a = a, b = up, d = d, h = new Vector3(length, RailT * 0.5f, RailD * 0.5f) });
+					a = a, b = up, d = d, h = new Vector3(halfLength, RailT * 0.5f, RailD * 0.5f) });
 			}
 
 			// which way along x the ladder climbs
@@ -127,7 +127,7 @@ namespace GallusHoldFix {
 				bs.Add(new Box {
 					c = new Vector3(x, 0f, c.z - TreadT * 0.5f),
 					a = Vector3.right, b = up, d = new Vector3(0f, 0f, 1f),
-					h = new Vector3(w * 0.5f, (forWalk ? sp.half : sp.half), TreadT * 0.5f)
+					h = new Vector3(w * 0.5f, sp.half, TreadT * 0.5f)
 				});
 			}
 			return bs;
@@ -142,31 +142,31 @@ namespace GallusHoldFix {
 			g.transform.localPosition = sp.top;
 			// Stowed, the ladder hangs 3 degrees below horizontal along her fore-and-aft line.
 			{
-				Vector3 down2 = (sp.foot - sp.top).normalized;
-				float lean = 3f * Mathf.Deg2Rad;
-				Vector3 ideal = new Vector3(Mathf.Sign(down2.x) * Mathf.Cos(lean), 0f, -Mathf.Sin(lean));
-				Quaternion flip = Quaternion.FromToRotation(down2, ideal);
+				Vector3 down = (sp.foot - sp.top).normalized;
+				float lean = StowDown * Mathf.Deg2Rad;
+				Vector3 ideal = new Vector3(Mathf.Sign(down.x) * Mathf.Cos(lean), 0f, -Mathf.Sin(lean));
+				Quaternion flip = Quaternion.FromToRotation(down, ideal);
 				Vector3 inward = Depth(sp); if ((flip * inward).z > 0f) inward = -inward;
 
-				GameObject stem = MeshPiece(g.transform,
+				GameObject upper = MeshPiece(g.transform,
 					Name + "_" + sp.key + "_UPPER", sp.top, Section(sp, 0.5f, 1f, false, true), mat);
 				Vector3 throughLower = sp.foot + (sp.top - sp.foot) * 0.5f + inward * RailD;
 				GameObject knee = new GameObject(Name + "_" + sp.key + "_KNEE");
 				knee.layer = setup.gameObject.layer;
 				knee.transform.SetParent(g.transform, false);
 				knee.transform.localPosition = throughLower - sp.top;
-				GameObject foot = MeshPiece(knee.transform,
+				GameObject lower = MeshPiece(knee.transform,
 					Name + "_" + sp.key + "_LOWER", throughLower, Section(sp, 0f, 0.5f, false, true), mat);
 				LadderFold fold = g.AddComponent<LadderFold>();
 				fold.walkGroup = walkGroup; fold.knee = knee.transform; fold.door = door;
 				fold.upperStowed = flip;
-				fold.hang = down2;                      // stem direction as built
+				fold.hang = down;                      // upper panel direction as built
 				fold.kneeStowed = Quaternion.AngleAxis(180f, new Vector3(0f, 1f, 0f));
 				// which way the knee swings to stow, fixed here once per ladder
 				Vector3 hangAxis = new Vector3(0f, 1f, 0f);
 				Quaternion sample = Quaternion.Slerp(flip, Quaternion.identity, 0.22f);
-				float cw = (sample * (Quaternion.AngleAxis(90f, hangAxis) * down2)).z;
-				float ccw = (sample * (Quaternion.AngleAxis(-90f, hangAxis) * down2)).z;
+				float cw = (sample * (Quaternion.AngleAxis(90f, hangAxis) * down)).z;
+				float ccw = (sample * (Quaternion.AngleAxis(-90f, hangAxis) * down)).z;
 				fold.kneeSign = cw < ccw ? 1f : -1f;
 
 				// The stern ladder carries a spare rung at its middle, shown when an aft-cabin
@@ -188,7 +188,7 @@ namespace GallusHoldFix {
 					}
 				}
 
-				foreach (GameObject p in new GameObject[] { stem, foot, rungPiece }) {
+				foreach (GameObject p in new GameObject[] { upper, lower, rungPiece }) {
 					if (p == null) continue;
 					LadderFoldButton b = p.AddComponent<LadderFoldButton>();
 					if (b != null) { b.lookText = ""; b.description = ""; b.fold = fold; }
@@ -216,7 +216,7 @@ namespace GallusHoldFix {
 				p.transform.SetParent(w.transform, false);
 				p.transform.localPosition = bx.c;
 				p.transform.localRotation = Quaternion.LookRotation(bx.d, Vector3.Cross(bx.d, bx.a));
-				BoxCollider BC = p.AddComponent<BoxCollider>(); BC.size = bx.h * 2f;
+				p.AddComponent<BoxCollider>().size = bx.h * 2f;
 			}
 			return w;
 		}
