@@ -55,7 +55,7 @@ namespace GallusHoldFix
             }
             catch (Exception e)
             {
-                if (GallusHoldFixPlugin.Log != null) GallusHoldFixPlugin.Log.LogWarning("Gallus teak deck: " + e.Message);
+                Warn(e.Message);
             }
         }
 
@@ -216,7 +216,7 @@ namespace GallusHoldFix
                 {
                     bool laid = Veneer();   // her deck down, or her old one back with a fault
                     _lockMode = GallusPlatforms.DeckLockersMode(root);
-                    bool want = GallusTeakDeck.DeckLockers && _lockMode > 0;
+                    bool want = DeckLockers && _lockMode > 0;
                     if (want && (_deck == null || !_deck.gameObject.activeInHierarchy)
                              && Time.time >= _nextFind) { _deck = FindDeck(); _nextFind = Time.time + 1.5f; }
                     if (want && (_deck == null || !_deck.gameObject.activeInHierarchy
@@ -282,8 +282,7 @@ namespace GallusHoldFix
             // her deck mesh, drawn and not an add-on's, under her setup
             private MeshFilter FindDeck()
             {
-                MeshFilter[] all = root.GetComponentsInChildren<MeshFilter>(false);
-                foreach (MeshFilter mf in all)
+                foreach (MeshFilter mf in root.GetComponentsInChildren<MeshFilter>(false))
                 {
                     if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.name.StartsWith("GAL_deck")) continue;
                     if (GallusMesh.UnderWalk(mf.transform)) continue;   // hers, not an add-on's
@@ -600,7 +599,7 @@ namespace GallusHoldFix
                 _lockWood = LockWood(laid);
                 if (_lockWood != 0)
                 {
-                    Texture2D bw = GallusTeakDeck.Picture("hatch_teak_flush" + (_lockWood == 2 ? "_weathered" : "") + ".png");
+                    Texture2D bw = Picture("hatch_teak_flush" + (_lockWood == 2 ? "_weathered" : "") + ".png");
                     if (bw != null)
                     {
                         Dress(ref _trimM, srcM, bw, null);
@@ -686,7 +685,7 @@ namespace GallusHoldFix
                     var LP = new List<Vector3>(); var LN = new List<Vector3>(); var LU = new List<Vector2>(); var LT = new List<int>();
                     // the leaf as a 3 cm slab: top, bottom and its four edges
                     var vl = new Vector3[4]; var vh = new Vector3[4];
-                    for (int i = 0; i < 4; i++) { vl[i] = toLeaf * (v[i] - c); vh[i] = toLeaf * (v[i] + new Vector3(0f, 0f, -0.03f) - c); }
+                    for (int i = 0; i < 4; i++) { vl[i] = toLeaf * (v[i] - c); vh[i] = toLeaf * (v[i] + new Vector3(0f, 0f, -LidT) - c); }
                     Quad2(LP, LN, LU, LT, vl[0], vl[1], vl[2], vl[3], uv[0], uv[1], uv[2], uv[3]);
                     Quad2(LP, LN, LU, LT, vh[0], vh[1], vh[2], vh[3], uv[0], uv[1], uv[2], uv[3]);
                     for (int i = 0; i < 4; i++) { int j2 = (i + 1) % 4; Quad2(LP, LN, LU, LT, vl[i], vl[j2], vh[j2], vh[i], uv[i], uv[j2], uv[j2], uv[i]); }
@@ -698,7 +697,7 @@ namespace GallusHoldFix
                     MeshRenderer lr = lp.AddComponent<MeshRenderer>(); lr.sharedMaterial = laidM;
                     lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     // the frame of four boards on the leaf, with a dark seam along each
-                    GallusMesh.Parts rects = new GallusMesh.Parts(), surface = new GallusMesh.Parts(), surfSeams = new GallusMesh.Parts();
+                    GallusMesh.Parts rects = new GallusMesh.Parts(), brass = new GallusMesh.Parts(), surfSeams = new GallusMesh.Parts();
                     Vector3 m = (toLeaf * Vector3.forward).normalized;
                     Vector3 ms = (vl[0] + vl[1] + vl[2] + vl[3]) * 0.25f;   // the leaf's middle
                     for (int i = 0; i < 4; i++)
@@ -723,7 +722,7 @@ namespace GallusHoldFix
                     if (Vector3.Dot(cr, ms - aOut) < 0f) cr = -cr;
                     if (!big)
                         foreach (float f in new[] { 0.17f, 0.5f, 0.83f })
-                            GallusMesh.AddBox(surface, GallusMesh.MakeBox(Vector3.Lerp(aOut, fOut, f) + cr * 0.016f + m * 0.006f,
+                            GallusMesh.AddBox(brass, GallusMesh.MakeBox(Vector3.Lerp(aOut, fOut, f) + cr * 0.016f + m * 0.006f,
                                 alongPlank, cr, m, new Vector3(0.05f, 0.032f, 0.002f)));
                     // her handle: a brass ring near the middle line
                     Vector3 fwd = (vl[0] + vl[1]) * 0.5f;
@@ -733,10 +732,10 @@ namespace GallusHoldFix
                     for (int i = 0; i < hSeg; i++)
                     {
                         float ang0 = i * Mathf.PI * 2f / hSeg, ang1 = (i + 1) * Mathf.PI * 2f / hSeg;
-                        GallusMesh.AddRope(surface, hCnt + (fOuts * Mathf.Cos(ang0) + fwdCr * Mathf.Sin(ang0)) * 0.04f,
+                        GallusMesh.AddRope(brass, hCnt + (fOuts * Mathf.Cos(ang0) + fwdCr * Mathf.Sin(ang0)) * 0.04f,
                             hCnt + (fOuts * Mathf.Cos(ang1) + fwdCr * Mathf.Sin(ang1)) * 0.04f, 0.005f);
                     }
-                    if (brassM != null) GallusMesh.MeshObject(lp.transform, "GALLUS_DECK_LOCKER_BRASS", surface, brassM);
+                    if (brassM != null) GallusMesh.MeshObject(lp.transform, "GALLUS_DECK_LOCKER_BRASS", brass, brassM);
                     GallusMesh.ClickBox(lp, 0.02f);
                     CoverButton cb = lp.AddComponent<CoverButton>();
                     if (cb != null) { cb.lookText = ""; cb.description = ""; cb.fold = fold; cb.covers = cover; }
@@ -746,17 +745,17 @@ namespace GallusHoldFix
                     if (fold != null) fold.hinges[li] = leaf.transform;
                     if (fold != null) fold.openAngles[li] = Vector3.Dot(Quaternion.AngleAxis(92f, Vector3.right) * hingeOut, m) > 0f ? 92f : -92f;
                     part++;
-                    int lockCount = big ? 5 : 3;
+                    int slabs = big ? 5 : 3;
                     if (leafWalks != null)
-                        for (int i = 0; i < lockCount; i++)
+                        for (int i = 0; i < slabs; i++)
                         {
-                            float x0 = Mathf.Lerp(hole[0].x, hole[1].x, i / (float)lockCount);
-                            float x1 = Mathf.Lerp(hole[0].x, hole[1].x, (i + 1) / (float)lockCount);
+                            float x0 = Mathf.Lerp(hole[0].x, hole[1].x, i / (float)slabs);
+                            float x1 = Mathf.Lerp(hole[0].x, hole[1].x, (i + 1) / (float)slabs);
                             float halfW = GallusCargoHatch.PitHalf((x0 + x1) * 0.5f);
                             var go = new GameObject("deck_locker_leaf_" + walkParts) { layer = leafWalks.layer };
                             go.transform.SetParent(leafWalks.transform, false);
                             go.transform.localPosition = new Vector3((x0 + x1) * 0.5f * _kx, s * halfW * 0.5f * _ky,
-                                Mathf.Lerp(s0h, s1h, (i + 0.5f) / lockCount) - 0.021f);
+                                Mathf.Lerp(s0h, s1h, (i + 0.5f) / slabs) - 0.021f);
                             go.AddComponent<BoxCollider>().size = new Vector3((x1 - x0) * _kx + 0.02f, halfW * _ky, 0.04f);
                             walkParts++;
                         }
@@ -858,7 +857,7 @@ namespace GallusHoldFix
                         _seatWalk.AddComponent<GallusMesh.InsideGuard>();
                         _lockWalk.Add(_seatWalk);
                     }
-                    Say("stern seat in the large deck locker - " + 3 + " boards across the pit's after end, "
+                    Say("stern seat in the large deck locker - 3 boards across the pit's after end, "
                         + (sx1 - sx0).ToString("F2") + " m fore and aft, its top " + (0.225f * _kx).ToString("F2")
                         + " m under her deck (z " + seatZ.ToString("F3") + "), at the foot of the pit's after wall, in "
                         + (elm == null ? "her deck's wood (the bench's own sheet was not found)" : _lockGrey ? "weathered blonde" : "honey blonde")
@@ -905,7 +904,7 @@ namespace GallusHoldFix
                         foreach (Collider c in f.baseWalk) if (c != null && c.enabled) c.enabled = false;
                         if (f.shown != look && f.mat != null)
                         {
-                            Texture2D swap = GallusTeakDeck.Picture("hatch_teak_flush" + (look == 2 ? "_weathered" : "") + ".png");
+                            Texture2D swap = Picture("hatch_teak_flush" + (look == 2 ? "_weathered" : "") + ".png");
                             if (swap != null) f.mat.mainTexture = swap;
                             f.shown = look;
                         }
@@ -997,9 +996,9 @@ namespace GallusHoldFix
 
                 Func<Vector3, Vector3> mod = (Vector3 q) => tdT.InverseTransformPoint(hullT.TransformPoint(q));
                 // the lid: a 3 cm slab, its top in the hatch picture, its underside and edges in one strip of it
-                Vector3 up = new Vector3(0f, 0f, -0.03f);
+                Vector3 down = new Vector3(0f, 0f, -LidT);
                 Vector3 L = mod(pL), Rr = mod(pR), Q = mod(QR), P = mod(pT);
-                Vector3 Lu = mod(pL + up), Ru = mod(pR + up), Qu = mod(QR + up), Pu = mod(pT + up);
+                Vector3 Lu = mod(pL + down), Ru = mod(pR + down), Qu = mod(QR + down), Pu = mod(pT + down);
                 var P2 = new GallusMesh.Parts();
                 Vector2 ov2 = new Vector2(0.45f, 0.015f), cv2 = new Vector2(0.55f, 0.05f);
                 GallusMesh.AddQuad(P2, L, Rr, Q, P, Vector2.zero, Vector2.one);
@@ -1013,7 +1012,7 @@ namespace GallusHoldFix
                 f.lid.SetVertices(P2.P); f.lid.SetNormals(P2.N); f.lid.SetUVs(0, P2.U); f.lid.SetTriangles(P2.T, 0);
                 f.lid.RecalculateBounds();
                 tmf.sharedMesh = f.lid;
-                Texture2D pic = GallusTeakDeck.Picture("hatch_teak_flush" + (look == 2 ? "_weathered" : "") + ".png");
+                Texture2D pic = Picture("hatch_teak_flush" + (look == 2 ? "_weathered" : "") + ".png");
                 Material srcM = _deck.GetComponent<MeshRenderer>().sharedMaterial;
                 Dress(ref f.mat, srcM != null ? srcM : tmr.sharedMaterial, pic, null);
                 if (f.mat != null) tmr.sharedMaterials = new[] { f.mat };
@@ -1030,7 +1029,7 @@ namespace GallusHoldFix
                     wm.sharedMesh = null; wm.convex = true; wm.sharedMesh = f.lid;
                     wm.enabled = true;
                     if (wbc != null) wbc.enabled = false;
-                    GallusTeakDeck.FlushWalk.Add(wcT);
+                    FlushWalk.Add(wcT);
                 }
                 td.slideDistance = 0f;
                 // her raised bases at this hatch's own ends, and their walk copies
@@ -1056,11 +1055,11 @@ namespace GallusHoldFix
                 Say("'" + td.name + "' made a flush teak lid: hinged along its "
                     + (swings ? (pL.y > 0f ? "starboard" : "port") + " side" : (pL.x > pT.x ? "forward" : "after") + " end")
                     + ", " + (pR - pL).magnitude.ToString("F2") + " x " + (pT - pL).magnitude.ToString("F2") + " m"
-                    + ", its top " + (6f).ToString("F0") + " mm over her deck like the planks round it; it swings up 85 degrees when clicked (the game's"
+                    + ", its top 6 mm over her deck like the planks round it; it swings up 85 degrees when clicked (the game's"
                     + " own hatch, its slide " + f.slide.ToString("F2") + " m set aside); " + f.bases.Count + " base piece(s) and "
                     + f.baseWalk.Count + " walk piece(s) of its raised base put away; " + f.kidShown.Count + " fitting(s) of the old lid hidden"
                     + (wbc != null ? "" : "; NO walk box found")
-                    + "; walked on as its own slab, " + (3f).ToString("F0") + " cm thick (a box round it would stand "
+                    + "; walked on as its own slab, 3 cm thick (a box round it would stand "
                     + (thick * 100f).ToString("F0") + " cm).");
             }
 
@@ -1079,7 +1078,7 @@ namespace GallusHoldFix
                 if (tmr != null && f.mats0 != null) tmr.sharedMaterials = f.mats0;
                 if (tbc != null) { tbc.center = f.boxC0; tbc.size = f.boxS0; }
                 if (wcT != null) wcT.localPosition = f.wPos0;
-                if (wcT != null) { MeshCollider wm = wcT.GetComponent<MeshCollider>(); if (wm != null) UnityEngine.Object.Destroy(wm); GallusTeakDeck.FlushWalk.Remove(wcT); }
+                if (wcT != null) { MeshCollider wm = wcT.GetComponent<MeshCollider>(); if (wm != null) UnityEngine.Object.Destroy(wm); FlushWalk.Remove(wcT); }
                 if (wbc != null) { wbc.enabled = true; wbc.center = f.wC0; wbc.size = f.wS0; }
                 td.slideDistance = f.slide;
                 bool bigOn = GallusCargoHatch.BigHouseOn(root);   // the aft base stays hidden under the big house
