@@ -65,7 +65,7 @@ namespace GallusHoldFix
                         MeshFilter mf = mr.GetComponent<MeshFilter>();
                         if (mf == null || mf.sharedMesh == null || !mf.sharedMesh.isReadable) continue;
 
-                        Mesh m = UnityEngine.Object.Instantiate(mf.sharedMesh);
+                        Mesh m = Object.Instantiate(mf.sharedMesh);
                         m.name = mf.sharedMesh.name + "_ash";
                         Vector3[] v = m.vertices;
                         Vector2[] uv = new Vector2[v.Length];
@@ -172,7 +172,7 @@ namespace GallusHoldFix
             Dictionary<long, int> keyIdx = new Dictionary<long, int>();
             List<Vector3> nrm = new List<Vector3>();
             List<int> outTris = new List<int>();
-            List<bool> feltOut = new List<bool>();
+            List<bool> flatOut = new List<bool>();
             float deckCap = bot + (top - bot) * 0.35f;
 
             for (int i = 0; i + 2 < tris.Count; i += 3)
@@ -203,7 +203,7 @@ namespace GallusHoldFix
                 Vector3 sn = t.InverseTransformDirection(root.TransformDirection(n));   // into the mesh's own space
                 nrm[i0] += sn; nrm[i1] += sn; nrm[i2] += sn;
                 outTris.Add(i0); outTris.Add(i1); outTris.Add(i2);
-                feltOut.Add(n[U] > 0.9f && cen[U] < deckCap);    // flat bottom faces: planar-mapped
+                flatOut.Add(n[U] > 0.9f && cen[U] < deckCap);    // flat bottom faces: planar-mapped
                 kept++;
             }
             if (kept == 0) return null;
@@ -226,13 +226,13 @@ namespace GallusHoldFix
             List<Vector3> np = new List<Vector3>(P);
             List<Vector3> nn2 = new List<Vector3>(N);
             List<Vector2> nuv = new List<Vector2>(U2);
-            List<int> cedarTr = new List<int>(), feltTr = new List<int>();
+            List<int> cedarTr = new List<int>(), flatTr = new List<int>();
             Dictionary<int, int> duped = new Dictionary<int, int>();
-            for (int f = 0; f < feltOut.Count; f++)
+            for (int f = 0; f < flatOut.Count; f++)
                 for (int k = 0; k < 3; k++)
                 {
                     int ix = outTris[f * 3 + k];
-                    if (!feltOut[f]) { cedarTr.Add(ix); continue; }
+                    if (!flatOut[f]) { cedarTr.Add(ix); continue; }
                     int dup;
                     if (!duped.TryGetValue(ix, out dup))
                     {
@@ -241,7 +241,7 @@ namespace GallusHoldFix
                         Vector3 w = root.InverseTransformPoint(t.TransformPoint(P[ix]));
                         np.Add(P[ix]); nn2.Add(N[ix]); nuv.Add(new Vector2(w[B] / 1.2f, w[L] / 2.4f));
                     }
-                    feltTr.Add(dup);
+                    flatTr.Add(dup);
                 }
 
             Mesh sk = new Mesh();
@@ -250,7 +250,7 @@ namespace GallusHoldFix
             sk.vertices = np.ToArray(); sk.normals = nn2.ToArray(); sk.uv = nuv.ToArray();
             sk.subMeshCount = 2;
             sk.SetTriangles(cedarTr, 0);
-            sk.SetTriangles(feltTr, 1);
+            sk.SetTriangles(flatTr, 1);
             sk.RecalculateBounds();
             return sk;
         }
@@ -268,40 +268,40 @@ namespace GallusHoldFix
                 u0 = Mathf.Min(u0, q.x); u1 = Mathf.Max(u1, q.x);
                 w0 = Mathf.Min(w0, q.y); w1 = Mathf.Max(w1, q.y);
             }
-            const int B3 = 40;                                  // bins along the longer UV extent
+            const int Bins = 40;                                // bins along the longer UV extent
 
             // the bins run along whichever UV axis has the larger extent
             bool alongV = (w1 - w0) >= (u1 - u0);
             float aMin = alongV ? w0 : u0;
             float aMax = alongV ? w1 : u1;
-            float[] top = new float[B3], bot = new float[B3];
-            for (int b = 0; b < B3; b++) { top[b] = float.MaxValue; bot[b] = float.MinValue; }
-            System.Func<Vector2, int> bin = p => Mathf.Clamp((int)(((alongV ? p.y : p.x) - aMin) / Mathf.Max(1e-6f, aMax - aMin) * B3), 0, B3 - 1);
+            float[] mn = new float[Bins], mx = new float[Bins];
+            for (int b = 0; b < Bins; b++) { mn[b] = float.MaxValue; mx[b] = float.MinValue; }
+            Func<Vector2, int> bin = p => Mathf.Clamp((int)(((alongV ? p.y : p.x) - aMin) / Mathf.Max(1e-6f, aMax - aMin) * Bins), 0, Bins - 1);
             foreach (Vector2 q in uv)
             {
                 int b = bin(q); float s = alongV ? q.x : q.y;
-                top[b] = Mathf.Min(top[b], s); bot[b] = Mathf.Max(bot[b], s);
+                mn[b] = Mathf.Min(mn[b], s); mx[b] = Mathf.Max(mx[b], s);
             }
             // fill the empty bins from the nearest filled one, then widen and smooth over two bins each side
-            for (int b = 0; b < B3; b++) if (top[b] > bot[b])
-                { int lo = b - 1; while (lo >= 0 && top[lo] > bot[lo]) lo--; int hi = b + 1; while (hi < B3 && top[hi] > bot[hi]) hi++;
-                  int src = lo >= 0 ? lo : hi; if (src >= 0 && src < B3) { top[b] = top[src]; bot[b] = bot[src]; } }
-            float[] lo2 = new float[B3], hi2 = new float[B3];
-            for (int b = 0; b < B3; b++) { lo2[b] = float.MaxValue; hi2[b] = float.MinValue;
-                for (int k = Mathf.Max(0, b - 2); k <= Mathf.Min(B3 - 1, b + 2); k++)
-                { lo2[b] = Mathf.Min(lo2[b], top[k]); hi2[b] = Mathf.Max(hi2[b], bot[k]); } }
-            float[] mid = new float[B3], half = new float[B3];
-            for (int b = 0; b < B3; b++)
+            for (int b = 0; b < Bins; b++) if (mn[b] > mx[b])
+                { int lo = b - 1; while (lo >= 0 && mn[lo] > mx[lo]) lo--; int hi = b + 1; while (hi < Bins && mn[hi] > mx[hi]) hi++;
+                  int src = lo >= 0 ? lo : hi; if (src >= 0 && src < Bins) { mn[b] = mn[src]; mx[b] = mx[src]; } }
+            float[] lo2 = new float[Bins], hi2 = new float[Bins];
+            for (int b = 0; b < Bins; b++) { lo2[b] = float.MaxValue; hi2[b] = float.MinValue;
+                for (int k = Mathf.Max(0, b - 2); k <= Mathf.Min(Bins - 1, b + 2); k++)
+                { lo2[b] = Mathf.Min(lo2[b], mn[k]); hi2[b] = Mathf.Max(hi2[b], mx[k]); } }
+            float[] mid = new float[Bins], half = new float[Bins];
+            for (int b = 0; b < Bins; b++)
             {
                 float s2 = 0, s3 = 0; int cnt = 0;
-                for (int k = Mathf.Max(0, b - 2); k <= Mathf.Min(B3 - 1, b + 2); k++) { s2 += lo2[k]; s3 += hi2[k]; cnt++; }
+                for (int k = Mathf.Max(0, b - 2); k <= Mathf.Min(Bins - 1, b + 2); k++) { s2 += lo2[k]; s3 += hi2[k]; cnt++; }
                 mid[b] = (s2 + s3) / (2f * cnt); half[b] = Mathf.Max(1e-4f, (s3 - s2) / (2f * cnt));
             }
             for (int i = 0; i < n; i++)
             {
                 Vector2 q = uv[i];
-                float c = ((alongV ? q.y : q.x) - aMin) / Mathf.Max(1e-6f, aMax - aMin) * B3 - 0.5f;
-                int c0 = Mathf.Clamp(Mathf.FloorToInt(c), 0, B3 - 1), c1 = Mathf.Min(B3 - 1, c0 + 1);
+                float c = ((alongV ? q.y : q.x) - aMin) / Mathf.Max(1e-6f, aMax - aMin) * Bins - 0.5f;
+                int c0 = Mathf.Clamp(Mathf.FloorToInt(c), 0, Bins - 1), c1 = Mathf.Min(Bins - 1, c0 + 1);
                 float fa = Mathf.Clamp01(c - c0);
                 float m = Mathf.Lerp(mid[c0], mid[c1], fa), hf = Mathf.Lerp(half[c0], half[c1], fa);
                 float a = Mathf.Abs((alongV ? q.x : q.y) - m) / hf;     // 0 at the middle, 1 at the edge
@@ -331,7 +331,7 @@ namespace GallusHoldFix
             }
             foreach (List<int> c in cells.Values)
             {
-                System.Func<int, float> ang = i => Mathf.Atan2(top - P[i][U], Mathf.Abs(P[i][B] - midB));
+                Func<int, float> ang = i => Mathf.Atan2(top - P[i][U], Mathf.Abs(P[i][B] - midB));
                 // too few points to trace an outline: use the angle alone
                 if (c.Count < 4) { foreach (int i in c) f[i] = Mathf.Clamp01(ang(i) / 1.5707964f); continue; }
                 c.Sort((a, b) => ang(a).CompareTo(ang(b)));
@@ -352,9 +352,9 @@ namespace GallusHoldFix
 
         private static int Weld(Vector3 p, Dictionary<long, int> keyIdx, List<Vector3> pos, List<Vector3> nrm)
         {
-            long key = (long)Mathf.RoundToInt(p.x * 1000f) * 73856093L ^
-                       (long)Mathf.RoundToInt(p.y * 1000f) * 19349663L ^
-                       (long)Mathf.RoundToInt(p.z * 1000f) * 83492791L;
+            long key = Mathf.RoundToInt(p.x * 1000f) * 73856093L ^
+                       Mathf.RoundToInt(p.y * 1000f) * 19349663L ^
+                       Mathf.RoundToInt(p.z * 1000f) * 83492791L;
             int i;
             if (keyIdx.TryGetValue(key, out i)) return i;
             i = pos.Count;
@@ -385,7 +385,7 @@ namespace GallusHoldFix
             {
                 if (!File.Exists(path)) { log.LogWarning("Gallus dress: texture missing - " + path); return null; }
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                if (!tex.LoadImage(File.ReadAllBytes(path), false)) { UnityEngine.Object.Destroy(tex); log.LogWarning("Gallus dress: could not read " + path); return null; }
+                if (!tex.LoadImage(File.ReadAllBytes(path), false)) { Object.Destroy(tex); log.LogWarning("Gallus dress: could not read " + path); return null; }
                 tex.wrapMode = TextureWrapMode.Repeat;
                 tex.filterMode = FilterMode.Trilinear;
                 tex.anisoLevel = 8;

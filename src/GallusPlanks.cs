@@ -96,9 +96,9 @@ namespace GallusHoldFix
                 var idx = src.GetTriangles(sm);
                 for (int i = 0; i + 2 < idx.Length; i += 3)
                 {
-                    int a = idx[i], b2 = idx[i + 1], c = idx[i + 2];
+                    int a = idx[i], b = idx[i + 1], c = idx[i + 2];
                     var dst = band[a] == 4 ? under : tris;
-                    dst.Add(a); dst.Add(b2); dst.Add(c);
+                    dst.Add(a); dst.Add(b); dst.Add(c);
                 }
             }
 
@@ -223,8 +223,7 @@ namespace GallusHoldFix
             int vc = v.Length;
             int[] parent = new int[vc];
             for (int i = 0; i < vc; i++) parent[i] = i;
-            Func<int, int> find = null;
-            find = x => { while (parent[x] != x) { parent[x] = parent[parent[x]]; x = parent[x]; } return x; };
+            Func<int, int> find = x => { while (parent[x] != x) { parent[x] = parent[parent[x]]; x = parent[x]; } return x; };
 
             var byPos = new Dictionary<long, int>();
             for (int i = 0; i < vc; i++)
