@@ -21,13 +21,13 @@ namespace GallusHoldFix {
             _log = log;
             try {
                 _cols = AccessTools.Field(typeof(PickupableItemCollisionChecker), "collidedCols");
-                var m = AccessTools.Method(typeof(PickupableItemCollisionChecker), "GetDecollision");
-                var l = AccessTools.Method(typeof(GoPointer), "LateUpdate");
-                if (m != null) harmony.Patch(m, postfix: new HarmonyMethod(typeof(GallusItemGuard), "AfterDecollision"));
-                if (l != null) harmony.Patch(l, postfix: new HarmonyMethod(typeof(GallusItemGuard), "AfterPointer"));
-                log.LogInfo("Gallus item guard: " + ((m != null && l != null)
+                var decollision = AccessTools.Method(typeof(PickupableItemCollisionChecker), "GetDecollision");
+                var lateUpdate = AccessTools.Method(typeof(GoPointer), "LateUpdate");
+                if (decollision != null) harmony.Patch(decollision, postfix: new HarmonyMethod(typeof(GallusItemGuard), "AfterDecollision"));
+                if (lateUpdate != null) harmony.Patch(lateUpdate, postfix: new HarmonyMethod(typeof(GallusItemGuard), "AfterPointer"));
+                log.LogInfo("Gallus item guard: " + ((decollision != null && lateUpdate != null)
                     ? "a held barrel or crate can no longer be put nowhere by a bad push-out answer (the game's 'easy cargo placing'); the collider that gives one is named here."
-                    : "not fully fitted - GetDecollision " + (m != null ? "found" : "NOT found") + ", GoPointer.LateUpdate " + (l != null ? "found" : "NOT found") + "."));
+                    : "not fully fitted - GetDecollision " + (decollision != null ? "found" : "NOT found") + ", GoPointer.LateUpdate " + (lateUpdate != null ? "found" : "NOT found") + "."));
             } catch (Exception e) { log.LogWarning("Gallus item guard: " + e.Message); }
         }
 
@@ -50,12 +50,12 @@ namespace GallusHoldFix {
                     if (Finite(add)) dir += add;
                     else { bad++; Name(c, self, d, dist); }
                 }
-                var fixedDir = t.InverseTransformVector(dir);
+                var localDir = t.InverseTransformVector(dir);
                 if (bad == 0 && _log != null && Time.time - _lastSaidAt > 10f) {
                     _lastSaidAt = Time.time;
                     _log.LogWarning("Gallus item guard: the push-out for '" + __instance.name + "' was not a number, yet no single collider gave a bad answer (" + (cols != null ? cols.Count : 0) + " overlapped) - its own place " + t.position.ToString("F2") + ", world scale " + t.lossyScale.ToString("F3") + ", its collider " + What(self) + ". Left where it is held.");
                 }
-                __result = Finite(fixedDir) ? fixedDir : Vector3.zero;
+                __result = Finite(localDir) ? localDir : Vector3.zero;
                 __instance.decollisionVector = Finite(dir) ? dir : Vector3.zero;
             } catch (Exception e) {
                 __result = Vector3.zero;

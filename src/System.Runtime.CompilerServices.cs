@@ -6,6 +6,6 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int version) { this.Version = version; }
+        public RefSafetyRulesAttribute(int version) { Version = version; }
     }
 }
