@@ -41,8 +41,7 @@ namespace GallusHoldFix
         internal static Box Along(Vector3 p, Vector3 q, Vector3 side, float w, float t,
             float extra)
         {
-            Vector3 a = q - p;
-            Vector3 axis = a.normalized;
+            Vector3 axis = (q - p).normalized;
             side = side - axis * Vector3.Dot(side, axis);
             Vector3 across = side.normalized;
             Vector3 d = Vector3.Cross(axis, across).normalized;
@@ -139,16 +138,16 @@ namespace GallusHoldFix
             Func<int, int[], int, Vector3> S = (k, s, j) =>
             {
                 int u = (k + 1) % 3, v = (k + 2) % 3;
-                float th = 0.5f * Mathf.PI * j / 4f;
-                float au = j == 4 ? c : j == 0 ? 0f : c * (1f - Mathf.Cos(th));
-                float av = j == 4 ? 0f : j == 0 ? c : c * (1f - Mathf.Sin(th));
+                float th = 0.5f * Mathf.PI * j / EaseSteps;
+                float au = j == EaseSteps ? c : j == 0 ? 0f : c * (1f - Mathf.Cos(th));
+                float av = j == EaseSteps ? 0f : j == 0 ? c : c * (1f - Mathf.Sin(th));
                 bool ou = E(u, s), ov = E(v, s);
                 float bse = ou && ov ? c : ou ? au : ov ? av : 0f;
                 return bx.c + ax[k] * (s[k] * (hs[k] - bse))
                     + ax[u] * (s[u] * (hs[u] - au)) + ax[v] * (s[v] * (hs[v] - av));
             };
             Action<Vector3, Vector3, Vector3, Vector3, Vector3, Vector3, Vector2, Vector2, Vector2>
-            quad = (A, B, C, nA, nB, nC, tA, tB, tC) =>
+            tri = (A, B, C, nA, nB, nC, tA, tB, tC) =>
             {
                 // Each triangle takes its normals' sign from its own winding and is written
                 // both ways round.
@@ -187,8 +186,8 @@ namespace GallusHoldFix
                         {
                             bool noV = !E(v, sg), noU = !E(u, sg);
                             if (noV && noU)
-                                for (int j = 0; j <= 4; j++)
-                                    pts.Add(S(k, sg, ci % 2 == 0 ? j : 4 - j));
+                                for (int j = 0; j <= EaseSteps; j++)
+                                    pts.Add(S(k, sg, ci % 2 == 0 ? j : EaseSteps - j));
                             else if (noV) pts.Add(V(u, sg));
                             else if (noU) pts.Add(V(v, sg));
                             else pts.Add(V(k, sg));
@@ -208,7 +207,7 @@ namespace GallusHoldFix
                     {
                         Vector3 n = ax[k] * sk;
                         for (int i = 1; i + 1 < ring.Count; i++)
-                            quad(ring[0], ring[i], ring[i + 1], n, n, n,
+                            tri(ring[0], ring[i], ring[i + 1], n, n, n,
                                 uvF(ring[0]), uvF(ring[i]), uvF(ring[i + 1]));
                     }
                 }
@@ -224,19 +223,19 @@ namespace GallusHoldFix
                         int[] lo = new int[3], hi = new int[3];
                         lo[k] = -1; hi[k] = 1;
                         lo[u] = hi[u] = su; lo[v] = hi[v] = sv;
-                        Vector3 tk = ax[u] * su, tv = ax[v] * sv;
-                        float Ru = 2f * hs[k] / sc, Rv = c * Mathf.PI * 0.5f / 4f / sc;
-                        for (int s = 0; s < 4; s++)
+                        Vector3 tu = ax[u] * su, tv = ax[v] * sv;
+                        float Ru = 2f * hs[k] / sc, Rv = c * Mathf.PI * 0.5f / EaseSteps / sc;
+                        for (int s = 0; s < EaseSteps; s++)
                         {
-                            float phi = 0.5f * Mathf.PI * s / 4f;
-                            float phi1 = 0.5f * Mathf.PI * (s + 1) / 4f;
-                            Vector3 n0 = tk * Mathf.Cos(phi) + tv * Mathf.Sin(phi);
-                            Vector3 n1 = tk * Mathf.Cos(phi1) + tv * Mathf.Sin(phi1);
+                            float phi = 0.5f * Mathf.PI * s / EaseSteps;
+                            float phi1 = 0.5f * Mathf.PI * (s + 1) / EaseSteps;
+                            Vector3 n0 = tu * Mathf.Cos(phi) + tv * Mathf.Sin(phi);
+                            Vector3 n1 = tu * Mathf.Cos(phi1) + tv * Mathf.Sin(phi1);
                             Vector3 a0 = S(k, lo, s), b0 = S(k, hi, s), b1 = S(k, hi, s + 1),
                                 a1 = S(k, lo, s + 1);
-                            quad(a0, b0, b1, n0, n0, n1,
+                            tri(a0, b0, b1, n0, n0, n1,
                                 new Vector2(0, s * Rv), new Vector2(Ru, s * Rv), new Vector2(Ru, (s + 1) * Rv));
-                            quad(a0, b1, a1, n0, n1, n1,
+                            tri(a0, b1, a1, n0, n1, n1,
                                 new Vector2(0, s * Rv), new Vector2(Ru, (s + 1) * Rv), new Vector2(0, (s + 1) * Rv));
                         }
                     }
@@ -261,12 +260,12 @@ namespace GallusHoldFix
                                 Vector3 A = N(idx, jdx, rdx);
                                 Vector3 Bv = N(idx + 1, jdx, rdx - 1);
                                 Vector3 Cv = N(idx, jdx + 1, rdx - 1);
-                                quad(hub + A * c, hub + Bv * c, hub + Cv * c, A, Bv, Cv,
+                                tri(hub + A * c, hub + Bv * c, hub + Cv * c, A, Bv, Cv,
                                     uvC(idx, jdx), uvC(idx + 1, jdx), uvC(idx, jdx + 1));
                                 if (idx + jdx < 3)
                                 {
                                     Vector3 D = N(idx + 1, jdx + 1, rdx - 2);
-                                    quad(hub + Bv * c, hub + D * c, hub + Cv * c, Bv, D, Cv,
+                                    tri(hub + Bv * c, hub + D * c, hub + Cv * c, Bv, D, Cv,
                                         uvC(idx + 1, jdx), uvC(idx + 1, jdx + 1), uvC(idx, jdx + 1));
                                 }
                             }
@@ -365,7 +364,7 @@ namespace GallusHoldFix
                 p.P.Add(a); p.P.Add(b); p.P.Add(c); p.P.Add(d);
                 for (int k = 0; k < 4; k++)
                     p.N.Add(n * s);
-                p.U.Add(new Vector2(uv0.x, uv0.y));
+                p.U.Add(uv0);
                 p.U.Add(new Vector2(uv1.x, uv0.y));
                 p.U.Add(new Vector2(uv1.x, uv1.y));
                 p.U.Add(new Vector2(uv0.x, uv1.y));
@@ -455,7 +454,7 @@ namespace GallusHoldFix
         ///          brass rim.</summary>
         internal static void AddPortPanel(Parts wood, Parts glass, Parts brass, Vector3 c,
             Vector3 U, Vector3 V, Vector3 N, float hu, float hv, float ht,
-            System.Collections.Generic.IList<Vector2> ports, float rGlass, float rimW, float rimProud)
+            IList<Vector2> ports, float rGlass, float rimW, float rimProud)
         {
             U = U.normalized;
             V = V.normalized;
@@ -481,13 +480,13 @@ namespace GallusHoldFix
             };
             float uvScale = Mathf.Max(0.01f, wood.uvScale);
             Action<Parts, Vector3, Vector3, Vector3, Vector3, float> quadS =
-                (p, a, b, d, n, s) =>
+                (p, q0, q1, q2, q3, s) =>
                 {
                     // Both windings, UV per world metre across the panel.
                     Func<Vector3, Vector2> uv = pt => new Vector2(
                         (Vector3.Dot(pt - c, U) + hu) / s, (Vector3.Dot(pt - c, V) + hv) / s);
-                    AddFace(p, a, b, d, n, uv(a), uv(b), uv(d), uv(n));
-                    AddFace(p, a, n, d, b, uv(a), uv(n), uv(d), uv(b));
+                    AddFace(p, q0, q1, q2, q3, uv(q0), uv(q1), uv(q2), uv(q3));
+                    AddFace(p, q0, q3, q2, q1, uv(q0), uv(q3), uv(q2), uv(q1));
                 };
             float u0 = -hu;
             foreach (Vector2 q in pts)
@@ -666,7 +665,7 @@ namespace GallusHoldFix
         }
 
         internal static GameObject WalkBoxes(Transform parent, string name,
-            System.Collections.Generic.IList<Box> boxes)
+            IList<Box> boxes)
         {
             var holder = new GameObject(name);
             holder.layer = parent.gameObject.layer;
@@ -744,8 +743,8 @@ namespace GallusHoldFix
             string name, int price, int fit, int mass)
         {
             var o = go.AddComponent<BoatPartOption>();
-            o.requires = new System.Collections.Generic.List<BoatPartOption>();
-            o.requiresDisabled = new System.Collections.Generic.List<BoatPartOption>();
+            o.requires = new List<BoatPartOption>();
+            o.requiresDisabled = new List<BoatPartOption>();
             o.childOptions = new GameObject[0];
             o.optionName = name;
             o.basePrice = price;
@@ -756,8 +755,8 @@ namespace GallusHoldFix
         }
 
         /// <summary>Fitting materials, one per name and boat, copied from the boat's trim.</summary>
-        private static readonly System.Collections.Generic.Dictionary<string, Material> _mats
-            = new System.Collections.Generic.Dictionary<string, Material>();
+        private static readonly Dictionary<string, Material> _mats
+            = new Dictionary<string, Material>();
 
         internal static Material PlainWood(Transform root)
         {
@@ -895,8 +894,8 @@ namespace GallusHoldFix
                 best = Mathf.Abs(y);
                 point = new Vector3(x0, y, z0);
                 normal = Vector3.Cross(B - A, C - A).normalized;
-                Vector3 raw = (A + B + C) / 3f; Vector3 stern = new Vector3(raw.x * 0.25f, raw.y, raw.z - h.top);
-                if (Vector3.Dot(normal, stern) < 0f) normal = -normal;
+                Vector3 raw = (A + B + C) / 3f; Vector3 outward = new Vector3(raw.x * 0.25f, raw.y, raw.z - h.top);
+                if (Vector3.Dot(normal, outward) < 0f) normal = -normal;
                 if (!outerFaces) normal = -normal;
             }
             return best >= 0f;
@@ -1051,10 +1050,10 @@ namespace GallusHoldFix
         internal const float BilgeSkin = 0.03f;
 
         internal static float BilgeMaxDepth = -1f;
-        private static readonly System.Collections.Generic.Dictionary<int, float> _flatCache
-            = new System.Collections.Generic.Dictionary<int, float>();
-        private static readonly System.Collections.Generic.Dictionary<long, float> _dipCache
-            = new System.Collections.Generic.Dictionary<long, float>();
+        private static readonly Dictionary<int, float> _flatCache
+            = new Dictionary<int, float>();
+        private static readonly Dictionary<long, float> _dipCache
+            = new Dictionary<long, float>();
         private static Hull _cacheFor;
 
         /// <summary>The inner bottom's height at station x, taken just inside the level
@@ -1102,7 +1101,7 @@ namespace GallusHoldFix
         }
 
         /// <summary>The hull's original mesh.</summary>
-        internal static UnityEngine.Mesh OriginalHull;
+        internal static Mesh OriginalHull;
 
         /// <summary>Write a mesh as OBJ text, in the hull's own frame.</summary>
         internal static void DumpObj(string path, Mesh m, Transform t, Transform hullT)
@@ -1130,16 +1129,16 @@ namespace GallusHoldFix
 
         internal static float MeasureFlat(Hull h)
         {
-            var tops = new System.Collections.Generic.List<float>();
-            foreach (float y in new[] { -2f, -1f, 0f, 1f, 2f })
+            var tops = new List<float>();
+            foreach (float x in new[] { -2f, -1f, 0f, 1f, 2f })
             {
                 Vector3 q, n;
-                if (!Bottom(h, y, 0f, out q, out n)) continue;
+                if (!Bottom(h, x, 0f, out q, out n)) continue;
                 float top = 0f;
                 for (float yPos = 0.05f; yPos <= 1f; yPos += BilgeSkin)
                 {
                     Vector3 r, rn;
-                    if (!Bottom(h, y, yPos, out r, out rn) || r.z > q.z + BilgeSkin) break;
+                    if (!Bottom(h, x, yPos, out r, out rn) || r.z > q.z + BilgeSkin) break;
                     top = yPos;
                 }
                 tops.Add(top);
@@ -1157,11 +1156,11 @@ namespace GallusHoldFix
         }
 
         /// <summary>Clip a polygon to where `keep' is not negative.</summary>
-        private static System.Collections.Generic.List<FV> ClipPoly(
-            System.Collections.Generic.List<FV> poly,
-            System.Func<FV, float> keep)
+        private static List<FV> ClipPoly(
+            List<FV> poly,
+            Func<FV, float> keep)
         {
-            var outp = new System.Collections.Generic.List<FV>();
+            var outp = new List<FV>();
             for (int i = 0; i < poly.Count; i++)
             {
                 FV A = poly[i], B = poly[(i + 1) % poly.Count];
@@ -1190,14 +1189,14 @@ namespace GallusHoldFix
             Vector2[] uvs = src.uv;
             bool haveN = nn != null && nn.Length == v.Length;
             bool haveU = uvs != null && uvs.Length == v.Length;
-            var verts = new System.Collections.Generic.List<Vector3>(v);
-            var norms = new System.Collections.Generic.List<Vector3>(
+            var verts = new List<Vector3>(v);
+            var norms = new List<Vector3>(
                 haveN ? nn : new Vector3[v.Length]);
-            var uvl = new System.Collections.Generic.List<Vector2>(
+            var uvl = new List<Vector2>(
                 haveU ? uvs : new Vector2[v.Length]);
             int[] t = src.triangles;
-            System.Collections.Generic.Dictionary<int, float> bot = new System.Collections.Generic.Dictionary<int, float>();
-            System.Func<float, float> levelAt = x =>
+            Dictionary<int, float> bot = new Dictionary<int, float>();
+            Func<float, float> levelAt = x =>
             {
                 int q = Mathf.RoundToInt(x * 10f);
                 float b;
@@ -1217,16 +1216,16 @@ namespace GallusHoldFix
                 Vector3 A = v[t[i]], B = v[t[i + 1]], C = v[t[i + 2]];
                 Vector3 ctr = (A + B + C) / 3f;
                 if (Mathf.Abs(ctr.y) > half + 0.1f) continue;
-                float hh = levelAt(ctr.x);
-                if (float.IsNaN(hh)) continue;
-                if (ctr.z > hh + 0.06f) continue; // faces above the level bottom keep their place
+                float level = levelAt(ctr.x);
+                if (float.IsNaN(level)) continue;
+                if (ctr.z > level + 0.06f) continue; // faces above the level bottom keep their place
                 flat[i / 3] = true; flatV[t[i]] = flatV[t[i + 1]] = flatV[t[i + 2]] = true;
                 faces++;
             }
             // Each such vertex drops to the outer skin's bottom plus BilgeSkin, never rising,
             // and by no more than BilgeMaxDepth when that is set.
-            System.Collections.Generic.Dictionary<long, float> skinAt = new System.Collections.Generic.Dictionary<long, float>();
-            System.Func<Vector3, Vector3> bilge = q =>
+            Dictionary<long, float> skinAt = new Dictionary<long, float>();
+            Func<Vector3, Vector3> bilge = q =>
             {
                 int qi = Mathf.RoundToInt(q.x * 50f);
                 int qj = Mathf.RoundToInt(Mathf.Max(Mathf.Abs(q.y), 0.08f) * 50f);
@@ -1249,14 +1248,14 @@ namespace GallusHoldFix
             // Each affected face is split along five lengthwise lines and rebuilt from new,
             // dropped vertices.
             float[] cuts = { -half * 0.66f, -half * 0.33f, 0f, half * 0.33f, half * 0.66f };
-            var groups = new System.Collections.Generic.List<int[]>();
+            var groups = new List<int[]>();
             for (int mi = 0; mi < src.subMeshCount; mi++)
                 groups.Add(src.GetTriangles(mi));
             int ti = 0;
             for (int gi = 0; gi < groups.Count; gi++)
             {
                 int[] tr = groups[gi];
-                var nt = new System.Collections.Generic.List<int>(tr.Length + 64);
+                var nt = new List<int>(tr.Length + 64);
                 for (int i = 0; i + 2 < tr.Length; i += 3)
                 {
                     int tri = ti + i / 3;
@@ -1266,9 +1265,9 @@ namespace GallusHoldFix
                         nt.Add(a); nt.Add(b); nt.Add(c);
                         continue;
                     }
-                    var poly = new System.Collections.Generic.List<System.Collections.Generic.List<FV>>()
+                    var poly = new List<List<FV>>()
                     {
-                        new System.Collections.Generic.List<FV>
+                        new List<FV>
                         {
                             new FV { p = v[a], n = norms[a], uv = uvl[a] },
                             new FV { p = v[b], n = norms[b], uv = uvl[b] },
@@ -1277,12 +1276,11 @@ namespace GallusHoldFix
                     };
                     foreach (float cut in cuts)
                     {
-                        var more = new System.Collections.Generic.List<System.Collections.Generic.List<FV>>();
+                        var more = new List<List<FV>>();
                         foreach (var pi in poly)
                         {
-                            float cy = cut;
-                            var plo = ClipPoly(pi, q => cy - q.p.y);
-                            var phi = ClipPoly(pi, q => q.p.y - cy);
+                            var plo = ClipPoly(pi, q => cut - q.p.y);
+                            var phi = ClipPoly(pi, q => q.p.y - cut);
                             if (plo.Count >= 3) more.Add(plo);
                             if (phi.Count >= 3) more.Add(phi);
                         }
@@ -1316,8 +1314,8 @@ namespace GallusHoldFix
             for (int mi = 0; mi < groups.Count; mi++) res.SetTriangles(groups[mi], mi);
             res.RecalculateNormals();
             res.RecalculateBounds();
-            Vector4[] sc = src.tangents;
-            if (sc != null && sc.Length == v.Length) res.RecalculateTangents();
+            Vector4[] tangents = src.tangents;
+            if (tangents != null && tangents.Length == v.Length) res.RecalculateTangents();
             return res;
         }
 
@@ -1341,8 +1339,8 @@ namespace GallusHoldFix
                     Vector3 A = v[t[i]], B = v[t[i + 1]], C = v[t[i + 2]];
                     Vector3 n = Vector3.Cross(B - A, C - A);
                     Vector3 ctr = (A + B + C) / 3f;
-                    Vector3 stern = new Vector3(ctr.x * 0.25f, ctr.y, ctr.z - top);
-                    outer[i / 3] = Vector3.Dot(n, stern) >= 0f;
+                    Vector3 outward = new Vector3(ctr.x * 0.25f, ctr.y, ctr.z - top);
+                    outer[i / 3] = Vector3.Dot(n, outward) >= 0f;
                 }
             }
         }
