@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace GallusHoldFix
@@ -52,8 +51,8 @@ namespace GallusHoldFix
         // Widest |y| of the hull mesh at (x0, z), taken from its inward-facing triangles; at least 0.2.
         static float InsideHalfWidth(Mesh m, float x0, float z)
         {
-            if (_hv == null || _hm != m) { _hm = m; _hv = m.vertices; _ht = m.triangles; }
-            var v = _hv; var t = _ht;
+            if (_widthVerts == null || _widthMesh != m) { _widthMesh = m; _widthVerts = m.vertices; _widthTris = m.triangles; }
+            var v = _widthVerts; var t = _widthTris;
             float zMax = m.bounds.max.z, best = 0f;
             for (int i = 0; i + 2 < t.Length; i += 3)
             {
@@ -64,7 +63,7 @@ namespace GallusHoldFix
                 if (p.z > z && q.z > z && r.z > z) continue;
                 var n0 = Vector3.Cross(q - p, r - p);
                 var c0 = (p + q + r) / 3f;
-                var pc = new Vector3(c0.x * FwdBedX0, c0.y, c0.z - zMax);
+                var pc = new Vector3(c0.x * 0.25f, c0.y, c0.z - zMax);
                 if (Vector3.Dot(n0, pc) >= 0f) continue;
                 float den = (q.x - p.x) * (r.z - p.z) - (r.x - p.x) * (q.z - p.z);
                 if (Mathf.Abs(den) < 1e-07f) continue;
@@ -83,7 +82,7 @@ namespace GallusHoldFix
             var xs = new List<float>();
             for (float x = xa; x < xb - 0.01f; x += 0.15f) xs.Add(x);
             xs.Add(xb);
-            var thick = new Vector3(0, 0, -0.04f);
+            var thick = new Vector3(0, 0, -Thick);
             for (int i = 0; i + 1 < xs.Count; i++)
             {
                 float a = xs[i], b = xs[i + 1];
@@ -110,7 +109,7 @@ namespace GallusHoldFix
             var xs = new List<float>();
             for (float x = xa; x < xb - 0.01f; x += 0.15f) xs.Add(x);
             xs.Add(xb);
-            var thick = new Vector3(0, 0, -0.025f);
+            var thick = new Vector3(0, 0, -SoleT);
             bool capStart = true;
             for (int i = 0; i + 1 < xs.Count; i++)
             {
@@ -164,7 +163,7 @@ namespace GallusHoldFix
 
         static void Legs(Parts p, float xa, float xb, float y, float zTop)
         {
-            int n = Mathf.Max(2, Mathf.RoundToInt((xb - xa) / 0.7f) + 1);
+            int n = Mathf.Max(2, Mathf.RoundToInt((xb - xa) / LegSpacing) + 1);
             for (int i = 0; i < n; i++)
                 Leg1(p, Mathf.Lerp(xa + Leg, xb - Leg, i / (n - 1f)), y, zTop);
         }
@@ -173,7 +172,7 @@ namespace GallusHoldFix
         static void Leg1(Parts p, float x, float y, float zTop)
         {
             float a = _floorAt != null
-                ? _floorAt(x, y) : -1.16f + 0.031f * x - 0.02f;
+                ? _floorAt(x, y) : FloorZ(x);
             if (a >= zTop - 0.02f) return;
             var c = 0.025f;
             var v0 = new Vector3(x - c, y - c, a); var v1 = new Vector3(x + c, y - c, a);
@@ -338,7 +337,7 @@ namespace GallusHoldFix
                     }
                 }
                 fold.hinges[e] = hinge.transform;
-                fold.openAngles[e] = side > 0f ? -110f : StoreOpen;
+                fold.openAngles[e] = side > 0f ? -StoreOpen : StoreOpen;
             }
 
             if (l.walk != null)
@@ -353,7 +352,7 @@ namespace GallusHoldFix
                 walkRoot.AddComponent<GallusMesh.InsideGuard>();
                 fold.closedWalk = walkRoot;
                 HoleWatch inside = HoleWatch.Make(l.walk.transform, "storehatch_inside",
-                    new Vector3(StoreX0, -StoreHalf, -1.92f), new Vector3(0.46f, StoreHalf, -0.5f));
+                    new Vector3(StoreX0, -StoreHalf, -1.92f), new Vector3(StoreX1, StoreHalf, -0.5f));
                 fold.locked = () =>
                 {
                     if (!fold.open || inside == null || !inside.Occupied())

@@ -1,7 +1,5 @@
 using System;
-using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace GallusHoldFix
 {
@@ -109,11 +107,11 @@ namespace GallusHoldFix
 
         private const float StoreUpright = 90f;
 
-        private static Mesh _hm;
+        private static Mesh _widthMesh;
 
-        private static Vector3[] _hv;
+        private static Vector3[] _widthVerts;
 
-        private static int[] _ht;
+        private static int[] _widthTris;
 
         private static Func<float, float, float> _floorAt;
 
