@@ -44,23 +44,22 @@ namespace GallusHoldFix
             layouts.Add(Make("Platforms: None", 0, 0, 0, l0, hull, wHull, wood, "GALLUS_PLATFORMS_NONE"));
 
             Parts l1 = new Parts();
-            foreach (float s in new float[] { -1, 1 })
+            foreach (float side in new float[] { -1, 1 })
             {
-                float side = s;
                 Func<float, float> half = x => BenchHalf(hw, side, x);
-                Slab(l1, -2.4f, BenchX1, x => BenchOff(hw, side, x), half, TopZ);
+                Slab(l1, BenchX0, BenchX1, x => BenchOff(hw, side, x), half, TopZ);
                 Legs(l1, -2.4f, 2.8f, side * 0.245f, -0.45999998f);
             }
             Sole(l1, SoleX0, SoleX1, x => SoleHalf, x => floor(x, SoleHalf));
             layouts.Add(Make("Cargo Benches", 30, 15, 40, l1, hull, wHull, wood, "GALLUS_BENCHES"));
 
             Parts l2 = new Parts();
-            Bed(l2, -2.4f, AftBedX1, 1f, safe, floor, false);
+            Bed(l2, AftBedX0, AftBedX1, 1f, safe, floor, false);
             Bed(l2, FwdBedX0, FwdBedX1, -1f, safe, floor, true);
             Slab(l2, LeadInX, -2.4f, x => LeadInOff(walkOut, fullWalk, x), x => LeadInHalf(walkOut, fullWalk, x), WalkZ);
-            Slab(l2, -2.4f, AftBedX1, x => -0.13f, x => BesideBedHalf(walkOut, fullWalk, 1f, x), WalkZ);
+            Slab(l2, AftBedX0, AftBedX1, x => -Split, x => BesideBedHalf(walkOut, fullWalk, 1f, x), WalkZ);
             Slab(l2, AftBedX1, FwdBedX0, x => MidWalkOff(walkOut, fullWalk, x), x => MidWalkHalf(walkOut, fullWalk, x), WalkZ);
-            Slab(l2, FwdBedX0, FwdBedX1, x => 0.13f, x => BesideBedHalf(walkOut, fullWalk, -1f, x), WalkZ);
+            Slab(l2, FwdBedX0, FwdBedX1, x => Split, x => BesideBedHalf(walkOut, fullWalk, -1f, x), WalkZ);
             Slab(l2, FwdBedX1, LeadOutX, x => LeadOutOff(walkOut, fullWalk, x), x => LeadOutHalf(walkOut, fullWalk, x), WalkZ);
             Legs(l2, -3.3000002f, -2.4f, 0f, -0.90000004f);
             Legs(l2, AftBedX1, FwdBedX0, 0f, -0.90000004f);
@@ -70,7 +69,7 @@ namespace GallusHoldFix
             foreach (bool fwd in new bool[] { true, false })
             {
                 Parts one = new Parts();
-                float bx0 = fwd ? FwdBedX0 : -2.4f, bx1 = fwd ? FwdBedX1 : AftBedX1;
+                float bx0 = fwd ? FwdBedX0 : AftBedX0, bx1 = fwd ? FwdBedX1 : AftBedX1;
                 float side = fwd ? -1f : 1f;
                 Bed(one, bx0, bx1, side, safe, floor, fwd);
                 Slab(one, LeadInX, bx0, x => LeadInOff(walkOut, fullWalk, x), x => LeadInHalf(walkOut, fullWalk, x), WalkZ);
@@ -109,37 +108,34 @@ namespace GallusHoldFix
                 Func<float, float> centreOff = x => CabinOff(hw, x);
                 Func<float, float> centreHalf = x => CabinHalf(hw, x);
                 Func<float, float> skin = x => SkinAt(hw, bottom0, x);
-                float far = skin(-3.05f) - Leg;
+                float far = skin(LockX1) - Leg;
                 float near = skin(LockX0) - Leg;
                 float dip = 0f;
                 for (float px = LockX0; px <= -3.049f; px += Leg)
-                    dip = Mathf.Max(dip, Mathf.Lerp(near, far, Mathf.InverseLerp(LockX0, -3.05f, px)) - (skin(px) - Leg));
+                    dip = Mathf.Max(dip, Mathf.Lerp(near, far, Mathf.InverseLerp(LockX0, LockX1, px)) - (skin(px) - Leg));
                 near = Mathf.Max(GRailD, near - dip);
                 far = Mathf.Max(near + Leg, far - dip);
                 float ch0 = near, ch1 = far;
                 Func<float, float> chord = x => ChordAt(ch0, ch1, x);
-                foreach (float s in new float[] { -1, 1 })
+                foreach (float side in new float[] { -1, 1 })
                 {
-                    float side = s;
-                    Slab(deck, LockX0, -3.05f, x => ChordSideOff(chord, side, x), x => ChordSideHalf(chord, side, x), TopZ);
+                    Slab(deck, LockX0, LockX1, x => ChordSideOff(chord, side, x), x => ChordSideHalf(chord, side, x), TopZ);
                 }
                 float noseW = skin(LockX0) + 0.01f;
                 Func<float, float> nose = x => NoseAt(skin, noseW, x);
                 Slab(deck, NoseX, LockX0, x => NoseOff(nose, x), x => NoseHalf(nose, x), TopZ);
-                Slab(deck, -3.05f, StoreX0, centreOff, centreHalf, TopZ);
-                foreach (float s in new float[] { -1, 1 })
+                Slab(deck, CabinX0, StoreX0, centreOff, centreHalf, TopZ);
+                foreach (float side in new float[] { -1, 1 })
                 {
-                    float side = s;
-                    Slab(deck, StoreX0, 0.46f, x => StoreSideOff(skin, side, x), x => StoreSideHalf(skin, side, x), TopZ);
+                    Slab(deck, StoreX0, StoreX1, x => StoreSideOff(skin, side, x), x => StoreSideHalf(skin, side, x), TopZ);
                 }
-                Slab(deck, 0.46f, 0.76000005f, centreOff, centreHalf, TopZ);
-                foreach (float s in new float[] { -1, 1 })
+                Slab(deck, StoreX1, 0.76000005f, centreOff, centreHalf, TopZ);
+                foreach (float side in new float[] { -1, 1 })
                 {
-                    float side = s;
                     Slab(deck, 0.76000005f, CabinX1, x => CabinSideOff(skin, side, x), x => CabinSideHalf(skin, side, x), TopZ);
                 }
-                float bulkY = hw(-3.05f, -0.45999998f) + 0.01f;
-                EndWall(deck, -3.05f, x => BulkheadOff(bulkY, x), x => BulkheadHalf(bulkY, x), -0.45999998f, floor);
+                float bulkY = hw(CabinX0, -0.45999998f) + 0.01f;
+                EndWall(deck, CabinX0, x => BulkheadOff(bulkY, x), x => BulkheadHalf(bulkY, x), -0.45999998f, floor);
                 {
                     float stepZ = -0.62f;
                     Func<float, float> stepW = x => StepWidth(hw, stepZ, x);
@@ -165,20 +161,19 @@ namespace GallusHoldFix
                             Quad(top - new Vector3(0f, 0f, 0.12f), bot - new Vector3(0f, 0f, 0.12f), bot + new Vector3(0f, 0f, 0.02f), top, deck.WP, deck.WN, deck.WU, deck.WT);
                         }
                         if (!raised)
-                            log.LogInfo("Gallus platforms: aft-cabin decks - F1 Storage ladder is on: a fixed ladder of " + treads + " tread(s) under the storage hatch's aft end (each rise " + (rise * CabinX1).ToString("F2") + " m, foot on the " + (keelson ? "keelson" : "planking") + " at z " + foot.ToString("F2") + ").");
+                            log.LogInfo("Gallus platforms: aft-cabin decks - F1 Storage ladder is on: a fixed ladder of " + treads + " tread(s) under the storage hatch's aft end (each rise " + (rise * 1.2f).ToString("F2") + " m, foot on the " + (keelson ? "keelson" : "planking") + " at z " + foot.ToString("F2") + ").");
                     }
                     if (!raised)
                         log.LogInfo("Gallus platforms: aft-cabin decks - a step across the stern locker's forward end 0.24 m under the planks" + (StorageLadder ? "" : "; no ladder under the storage hatch (F1 Storage ladder is off): the way out of the storage is forward along the keelson and out through the cut-out") + ".");
-                    foreach (float ly in new float[] { -0.76f, GangWell })
+                    foreach (float ly in new float[] { -0.76f, 0.76f })
                         frameLegs = FrameLegs(deck, -2.95f, 1.1600001f, ly, -0.45999998f);
                     if (raised)
                     {
                         Func<float, float> lowWalk = x => LowWalkAt(walkOut, x);
                         float wellX = 1.96f;
                         float wellY = 0.29f;
-                        foreach (float s in new float[] { -1, 1 })
+                        foreach (float side in new float[] { -1, 1 })
                         {
-                            float side = s;
                             Slab(deck, CabinX1, wellX, x => CabinWalkOff(lowWalk, wellY, side, x), x => CabinWalkHalf(lowWalk, wellY, side, x), CabinWalkZ);
                             EndWall(deck, CabinX1, x => CabinWallOff(lowWalk, wellY, side, x), x => CabinWallHalf(lowWalk, wellY, side, x), -1f, floor);
                         }
@@ -214,8 +209,7 @@ namespace GallusHoldFix
                     decks.Add(cabin.seen);
                     if (berthParts != null)
                     {
-                        GameObject berthObj;
-                        Mahogany(root, cabin, "BERTH", berthParts, log, out berthObj);
+                        Mahogany(root, cabin, "BERTH", berthParts, log, out _);
                     }
                     try
                     {
@@ -262,7 +256,7 @@ namespace GallusHoldFix
                 int boards = 0;
                 List<float> ys = new List<float>();
                 for (int i = 0; i <= steps; i++)
-                    ys.Add(Mathf.Lerp(-half, half, (float)i / (float)steps));
+                    ys.Add(Mathf.Lerp(-half, half, (float)i / steps));
                 ys.Add(-0.45f);
                 ys.Add(0.45f);
                 ys.Sort();
@@ -309,7 +303,7 @@ namespace GallusHoldFix
                         if (mahogany == null) mahogany = pale;
                         Material brass = GallusMesh.Colour(root, "brass2", new Color(0.86f, 0.7f, 0.3f), 0.78f, 0.8f);
                         GallusMesh.Parts frame = new GallusMesh.Parts();
-                        frame.uvScale = CabinX1;
+                        frame.uvScale = 1.2f;
                         GallusMesh.AddBox(frame, GallusMesh.Aligned(new Vector3(-4.2079997f, -0.47f, 0f), new Vector3(-4.125f, 0.47f, 0.02f)));
                         GallusMesh.AddBox(frame, GallusMesh.Aligned(new Vector3(-4.2079997f, -0.47f, 0.285f), new Vector3(-4.125f, 0.47f, 0.297f)));
                         foreach (float s in new float[] { -1, 1 })
@@ -327,7 +321,7 @@ namespace GallusHoldFix
                         fold.boardTurn = StoreUpright;
 
                         GallusMesh.Parts leaf = new GallusMesh.Parts();
-                        leaf.uvScale = CabinX1;
+                        leaf.uvScale = 1.2f;
                         GallusMesh.AddBox(leaf, GallusMesh.Aligned(new Vector3(0f, -0.47f, 0f), new Vector3(0.018f, 0.47f, doorH)));
                         GameObject leafObj = GallusMesh.MeshObject(hinge.transform, "GALLUS_STERNLOCKER_DOOR", leaf, mahogany);
                         leafObj.layer = PointerLayer(leafObj.layer);
@@ -399,8 +393,8 @@ namespace GallusHoldFix
             log.LogInfo("Gallus platforms: '" + root.name + "' built (hidden until bought) - " + layouts.Count
                 + " layouts; benches " + 5.55f.ToString("F1")
                 + " m long, " + (hw(-0.5f, TopZ) - GTreadT - BenchInner).ToString("F2")
-                + " m wide amidships; beds " + (hw(-1.2f, TopZ) - GTreadT + 0.13f).ToString("F2")
-                + " / " + (hw(CabinX1, TopZ) - GTreadT + 0.13f).ToString("F2")
+                + " m wide amidships; beds " + (hw(-1.2f, TopZ) - GTreadT + Split).ToString("F2")
+                + " / " + (hw(CabinX1, TopZ) - GTreadT + Split).ToString("F2")
                 + " m wide; aft-cabin deck " + 4.6000004f.ToString("F2")
                 + " m long (aft under the stern ladder), " + (2f * (hw(-1.4f, TopZ) - Leg)).ToString("F2")
                 + " m wide, a bulkhead with a " + 0.52f.ToString("F2")
