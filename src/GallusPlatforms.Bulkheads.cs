@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
@@ -6,24 +7,24 @@ namespace GallusHoldFix
 {
     internal static partial class GallusPlatforms
     {
-        private static readonly System.Collections.Generic.HashSet<int> _registered = new System.Collections.Generic.HashSet<int>();
-        private static readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<Layout>> _built =
-            new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<Layout>>();
-        private static readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<ShelfKit>> _shelfKits =
-            new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<ShelfKit>>();
+        private static readonly HashSet<int> _registered = new HashSet<int>();
+        private static readonly Dictionary<int, List<Layout>> _built =
+            new Dictionary<int, List<Layout>>();
+        private static readonly Dictionary<int, List<ShelfKit>> _shelfKits =
+            new Dictionary<int, List<ShelfKit>>();
         internal static bool CutoutSteps = false;
         internal static bool StorageLadder = false;
         private static readonly float[] CubbyX = new float[] { -1.2f, -0.6f, 0f };
         private static readonly float[] ShelfX = new float[] { -2.4f, -1.8f, -1.24f };
         private static readonly float[] ShelfPanelX = new float[] { -2.4f, -1.235f };
-        private static readonly System.Collections.Generic.Dictionary<int, UnityEngine.GameObject[]> _lockerBought =
-            new System.Collections.Generic.Dictionary<int, UnityEngine.GameObject[]>();
-        private static readonly System.Collections.Generic.Dictionary<int, UnityEngine.GameObject[]> _lockerBulk =
-            new System.Collections.Generic.Dictionary<int, UnityEngine.GameObject[]>();
-        private static readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<UnityEngine.GameObject>> _cabinDecks =
-            new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<UnityEngine.GameObject>>();
-        private static readonly System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<Kit>> _kits =
-            new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<Kit>>();
+        private static readonly Dictionary<int, GameObject[]> _lockerBought =
+            new Dictionary<int, GameObject[]>();
+        private static readonly Dictionary<int, GameObject[]> _lockerBulk =
+            new Dictionary<int, GameObject[]>();
+        private static readonly Dictionary<int, List<GameObject>> _cabinDecks =
+            new Dictionary<int, List<GameObject>>();
+        private static readonly Dictionary<int, List<Kit>> _kits =
+            new Dictionary<int, List<Kit>>();
 
         // Records every flippable deck layout (its seen copy, its walk copy, its price) for one root.
         private class Layout
@@ -118,7 +119,7 @@ namespace GallusHoldFix
                 cp.availableParts.Add(new BoatPart { category = 1, activeOption = 0, partOptions = shLs });
                 shOpt[0].SetActive(true);
                 GameObject shw = new GameObject("GALLUS_SHELF_WATCH"); shw.transform.SetParent(boat, false);
-                GallusPlatforms.ShelfWatch sw = shw.AddComponent<GallusPlatforms.ShelfWatch>();
+                ShelfWatch sw = shw.AddComponent<ShelfWatch>();
                 sw.kits = sks; sw.marker = shMark; sw.options = shOpt;
                 foreach (ShelfKit sk in sks)
                     if (sk != null && sk.layout != null && sk.layout.GetComponent<ShelfDeckFlag>() == null)
@@ -147,8 +148,8 @@ namespace GallusHoldFix
             log.LogInfo("Gallus platforms: '" + root.name + "' offers 'Deck Lockers' (part " + (cp.availableParts.Count - 1)
                 + ": None, Butterfly, Removable Hatch - on any deck) in the shipyard.");
             // the cockpit bulkhead goes up when the owner buys it: the watch follows the bought options' active state
-            GameObject bulk = new GameObject("GALLUS_COCKPIT_WATCH"); bulk.transform.SetParent(boat, false);
-            GallusPlatforms.CockpitWatch watch = bulk.AddComponent<GallusPlatforms.CockpitWatch>();
+            GameObject watchObj = new GameObject("GALLUS_COCKPIT_WATCH"); watchObj.transform.SetParent(boat, false);
+            CockpitWatch watch = watchObj.AddComponent<CockpitWatch>();
             watch.kits = kits; watch.marker = bkMark; watch.bought = bk1; watch.boughtDesk = cd1; watch.root = root;
             foreach (Kit k in kits)
                 if (k != null && k.layout != null && k.layout.GetComponent<CabinDeckFlag>() == null)
@@ -164,7 +165,7 @@ namespace GallusHoldFix
 
         // The gangway: a ladder of two rails and wooden treads from head to foot, on a pivot at the
         // head, with a frame around the doorway. Clicking it folds it up into the doorway.
-        private static void Gangway(GallusPlatforms.Layout l, Transform seenParent, Transform walkParent, Transform root,
+        private static void Gangway(Layout l, Transform seenParent, Transform walkParent, Transform root,
             Vector3 head, Vector3 foot, ManualLogSource log)
         {
             if (l == null || l.seen == null || seenParent == null) return;
@@ -177,10 +178,10 @@ namespace GallusHoldFix
             int nB = Mathf.Max(1, Mathf.CeilToInt((head.z - foot.z) / 0.3f) - 1);
             Vector3 up = Vector3.up;
             GallusMesh.Parts p = new GallusMesh.Parts();
-            p.uvScale = CabinX1;
+            p.uvScale = 1.2f;
             // two rails and wooden steps between
             foreach (float s in new float[] { -1f, 1f })
-                GallusMesh.AddBox(p, GallusMesh.Along(up * (s * 0.2225f), a * len + up * (s * 0.2225f), up, 0.025f, GRailD, 0f));
+                GallusMesh.AddBox(p, GallusMesh.Along(up * (s * 0.2225f), a * len + up * (s * 0.2225f), up, GRailT, GRailD, 0f));
             for (int k = 1; k <= nB; k++)
             {
                 Vector3 c = a * (len * k / (nB + 1));
@@ -188,24 +189,24 @@ namespace GallusHoldFix
             }
             GallusMesh.AddBox(p, GallusMesh.MakeBox(a * (len * 0.5f) + w * 0.051f, a, up, w, new Vector3(len * 0.5f, 0.272f, 0.011f)));
             // the doorway frame around the ladder's head, filled up to the deck's underside where the raised ladder stops short of it
-            GallusMesh.Parts wo = new GallusMesh.Parts();
-            wo.uvScale = CabinX1;
+            GallusMesh.Parts frame = new GallusMesh.Parts();
+            frame.uvScale = 1.2f;
             float ex0 = head.x - 0.035f, ex1 = head.x + 0.04f - 0.002f;
             float under = GallusCargoHatch.DeckUnder(head.x);
             float jamb = 0.237f;
             foreach (float sign in new float[] { -1f, 1f })
-                GallusMesh.AddBox(wo, GallusMesh.Aligned(new Vector3(ex0, sign > 0f ? jamb : -0.3f, -0.44f), new Vector3(ex1, sign > 0f ? 0.3f : -jamb, under)));
-            GallusMesh.AddBox(wo, GallusMesh.Aligned(new Vector3(head.x, -0.207f, -0.46f), new Vector3(ex1, 0.207f, -0.422f)));
+                GallusMesh.AddBox(frame, GallusMesh.Aligned(new Vector3(ex0, sign > 0f ? jamb : -0.3f, -0.44f), new Vector3(ex1, sign > 0f ? 0.3f : -jamb, under)));
+            GallusMesh.AddBox(frame, GallusMesh.Aligned(new Vector3(head.x, -0.207f, -0.46f), new Vector3(ex1, 0.207f, -0.422f)));
             float top = head.z + len;
             if (under - top > 0.004f)
-                GallusMesh.AddBox(wo, GallusMesh.Aligned(new Vector3(ex0, -jamb, top + 0.003f), new Vector3(ex1, jamb, under)));
-            GallusMesh.MeshObject(seenParent, "GALLUS_LOFT_LADDER_GANGWAY_FRAME", wo, wood);
+                GallusMesh.AddBox(frame, GallusMesh.Aligned(new Vector3(ex0, -jamb, top + 0.003f), new Vector3(ex1, jamb, under)));
+            GallusMesh.MeshObject(seenParent, "GALLUS_LOFT_LADDER_GANGWAY_FRAME", frame, wood);
             // the swing part: the treads on a pivot at the head socket (origin), turned once in their own frame
             GameObject g = new GameObject("GALLUS_GANGWAY_" + l.seen.name);
             g.layer = l.seen.layer;
             g.transform.SetParent(seenParent, false);
             g.transform.localPosition = head;
-            GallusPlatforms.GangwayFold fld = g.AddComponent<GallusPlatforms.GangwayFold>();
+            GangwayFold fld = g.AddComponent<GangwayFold>();
             fld.slopeDeg = slope;
 
             Quaternion spin = Quaternion.AngleAxis(slope, Vector3.up);
@@ -215,7 +216,7 @@ namespace GallusHoldFix
             gm.transform.localRotation = spin;
             gm.layer = PointerLayer(gm.layer);
             GallusMesh.ClickBox(gm, 0.04f);
-            GallusPlatforms.GangwayButton gbtn = gm.AddComponent<GallusPlatforms.GangwayButton>();
+            GangwayButton gbtn = gm.AddComponent<GangwayButton>();
             if (gbtn != null) { gbtn.lookText = ""; gbtn.description = ""; gbtn.fold = fld; }
             else log.LogWarning("Gallus platforms: '" + l.name + "' - the gangway ladder's click button could not be made; it will not fold.");
             if (walkParent != null)
@@ -224,7 +225,7 @@ namespace GallusHoldFix
                 for (int k = 1; k <= nB; k++)
                 {
                     Vector3 c = head + a * (len * k / (nB + 1));
-                    tw.Add(GallusMesh.Aligned(c + new Vector3(ShelfMidZ, -GangHalf, -0.03f), c + new Vector3(0.16f, GangHalf, 0f)));
+                    tw.Add(GallusMesh.Aligned(c + new Vector3(-0.08f, -GangHalf, -0.03f), c + new Vector3(0.16f, GangHalf, 0f)));
                 }
                 fld.treadsWalk = GallusMesh.WalkBoxes(walkParent, "gangway_treads", tw);
                 List<GallusMesh.Box> vw = new List<GallusMesh.Box> {
@@ -233,7 +234,7 @@ namespace GallusHoldFix
                 fld.doorWalk = GallusMesh.WalkBoxes(walkParent, "gangway_door", vw);
                 fld.doorWalk.SetActive(false);
             }
-            log.LogInfo("Gallus platforms: '" + l.name + "' - gangway ladder " + (len * CabinX1).ToString("F2") + " m long at "
+            log.LogInfo("Gallus platforms: '" + l.name + "' - gangway ladder " + (len * 1.2f).ToString("F2") + " m long at "
                 + slope.ToString("F0") + " degrees, " + nB + " tread(s), head on the doorway's sill, foot at z "
                 + foot.z.ToString("F2") + "; flipped up it stands in the doorway to z " + (head.z + len).ToString("F2") + " (the deck's underside "
                 + GallusCargoHatch.DeckUnder(head.x).ToString("F2") + ")" + (l.walk != null ? "" : " - seen only: no walk copy")
@@ -295,7 +296,7 @@ namespace GallusHoldFix
                 bool want = open || _t > 0.02f; // the ladder stays lifted until the lid is flat
                 if (_ladder != null && _ladder.lift != want) _ladder.lift = want;
                 float target = open ? 1f : 0f;
-                if (open && _ladder != null && _ladder.Down01 > FwdBedX0) target = _t; // hold until the ladder is lifted clear
+                if (open && _ladder != null && _ladder.Down01 > 0.25f) target = _t; // hold until the ladder is lifted clear
                 if (_t != target) { _t = Mathf.MoveTowards(_t, target, Time.deltaTime / 1f); Pose(); }
                 bool flat = _t <= 0.001f;
                 if (closedWalk != null && closedWalk.activeSelf != flat) closedWalk.SetActive(flat);
@@ -318,9 +319,9 @@ namespace GallusHoldFix
             {
                 if (walkParent == null) return null;
                 HoleWatch w = new HoleWatch();
-                GameObject A = new GameObject(name + "_lo"); A.layer = walkParent.gameObject.layer; A.transform.SetParent(walkParent, false); A.transform.localPosition = a;
-                GameObject Bp = new GameObject(name + "_hi"); Bp.layer = walkParent.gameObject.layer; Bp.transform.SetParent(walkParent, false); Bp.transform.localPosition = b;
-                w.lo = A.transform; w.hi = Bp.transform;
+                GameObject loObj = new GameObject(name + "_lo"); loObj.layer = walkParent.gameObject.layer; loObj.transform.SetParent(walkParent, false); loObj.transform.localPosition = a;
+                GameObject hiObj = new GameObject(name + "_hi"); hiObj.layer = walkParent.gameObject.layer; hiObj.transform.SetParent(walkParent, false); hiObj.transform.localPosition = b;
+                w.lo = loObj.transform; w.hi = hiObj.transform;
                 return w;
             }
             internal bool Occupied()
@@ -334,11 +335,11 @@ namespace GallusHoldFix
             }
         }
 
-        private static UnityEngine.Mesh ToMesh(string name, System.Collections.Generic.List<UnityEngine.Vector3> P,
-            System.Collections.Generic.List<UnityEngine.Vector3> N, System.Collections.Generic.List<UnityEngine.Vector2> U,
-            System.Collections.Generic.List<int> T)
+        private static Mesh ToMesh(string name, List<Vector3> P,
+            List<Vector3> N, List<Vector2> U,
+            List<int> T)
         {
-            UnityEngine.Mesh m = new UnityEngine.Mesh { name = name };
+            Mesh m = new Mesh { name = name };
             if (P.Count > 65000) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             m.SetVertices(P);
             m.SetNormals(N);
@@ -347,18 +348,18 @@ namespace GallusHoldFix
             m.RecalculateBounds();
             return m;
         }
-        private static void Quad(UnityEngine.Vector3 a, UnityEngine.Vector3 b,
-            UnityEngine.Vector3 c, UnityEngine.Vector3 d, System.Collections.Generic.List<UnityEngine.Vector3> P,
-            System.Collections.Generic.List<UnityEngine.Vector3> N, System.Collections.Generic.List<UnityEngine.Vector2> U,
-            System.Collections.Generic.List<int> T)
+        private static void Quad(Vector3 a, Vector3 b,
+            Vector3 c, Vector3 d, List<Vector3> P,
+            List<Vector3> N, List<Vector2> U,
+            List<int> T)
         {
-            UnityEngine.Vector3 n = UnityEngine.Vector3.Cross(b - a, c - a).normalized;
-            System.Func<UnityEngine.Vector3, UnityEngine.Vector2> uv;
-            if (UnityEngine.Mathf.Abs(n.z) >= UnityEngine.Mathf.Abs(n.x) && UnityEngine.Mathf.Abs(n.z) >= UnityEngine.Mathf.Abs(n.y))
-                uv = v => new UnityEngine.Vector2(v.y / CabinX1, v.x / 2.4f);
-            else if (UnityEngine.Mathf.Abs(n.y) >= UnityEngine.Mathf.Abs(n.x))
-                uv = v => new UnityEngine.Vector2(v.z / CabinX1, v.x / 2.4f);
-            else uv = v => new UnityEngine.Vector2(v.z / CabinX1, v.y / 2.4f);
+            Vector3 n = Vector3.Cross(b - a, c - a).normalized;
+            Func<Vector3, Vector2> uv;
+            if (Mathf.Abs(n.z) >= Mathf.Abs(n.x) && Mathf.Abs(n.z) >= Mathf.Abs(n.y))
+                uv = v => new Vector2(v.y / 1.2f, v.x / 2.4f);
+            else if (Mathf.Abs(n.y) >= Mathf.Abs(n.x))
+                uv = v => new Vector2(v.z / 1.2f, v.x / 2.4f);
+            else uv = v => new Vector2(v.z / 1.2f, v.y / 2.4f);
             foreach (int s in new[] { 1, -1 })
             {
                 int k = P.Count;
