@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using UnityEngine;
@@ -14,26 +15,26 @@ namespace GallusHoldFix
         // One platform bed between x0 and x1 on one side: a flat slab from 13 cm off the centreline out to
         // her side, on legs, with its wall and end walls down to the floor. A berth bed also gets a
         // raised board along its inboard edge, two stiles and rails fitted against her side.
-        private static void Bed(Parts p, float x0, float x1, float sign, System.Func<float, float, float> safe, System.Func<float, float, float> floorAt, bool berth = false)
+        private static void Bed(Parts p, float x0, float x1, float sign, Func<float, float, float> safe, Func<float, float, float> floorAt, bool berth = false)
         {
-            System.Func<float, float> near = z => -sign * 0.13f;
-            System.Func<float, float> far = z => sign * safe(z, TopZ);
+            Func<float, float> near = x => -sign * Split;
+            Func<float, float> far = x => sign * safe(x, TopZ);
             Slab(p, x0, x1, near, far, TopZ);
-            Legs(p, x0, x1, -sign * 0.13f + sign * Leg * 0.5f, -0.45999998f);
+            Legs(p, x0, x1, -sign * Split + sign * Leg * 0.5f, -0.45999998f);
             Wall(p, x0, x1, near, -0.90000004f, floorAt);
             EndWall(p, x0, near, far, -0.90000004f, floorAt);
             EndWall(p, x1, near, far, -0.90000004f, floorAt);
             if (!berth) { return; }
             float between = x1 - x0;
-            float yN = -sign * 0.13f;   // the inboard edge of the slab
+            float yN = -sign * Split;   // the inboard edge of the slab
             // the inboard board: high at both ends, low in the middle
             float[][] tiers = new[] { new[] { 0f, 0.30f, 0.16f }, new[] { 0.30f, 0.70f, 0.055f }, new[] { 0.70f, 1f, 0.16f } };
             foreach (float[] span in tiers)
             {
                 float gx0 = x0 + between * (span[0] + span[1]) * 0.5f;
-                float height = between * (span[1] - span[0]) * 0.5f;
+                float halfLength = between * (span[1] - span[0]) * 0.5f;
                 WBox(p, new Vector3(gx0, yN + sign * 0.025f * 0.5f, TopZ + span[2] * 0.5f),
-                    new Vector3(height, 0f, 0f), new Vector3(0f, 0.0125f, 0f), new Vector3(0f, 0f, span[2] * 0.5f));
+                    new Vector3(halfLength, 0f, 0f), new Vector3(0f, 0.0125f, 0f), new Vector3(0f, 0f, span[2] * 0.5f));
             }
             // a stile at each end, from the inboard edge out to her side
             foreach (float vx in new[] { x0 + 0.0125f, x1 - 0.0125f })
@@ -50,10 +51,10 @@ namespace GallusHoldFix
                     float xr = Mathf.Min(x1 - 0.025f, xl + 0.15f);
                     float pl = TopZ + rise;
                     Vector3 va = new Vector3(xl, sign * (safe(xl, pl) + 0.008f), pl);
-                    Vector3 bb = new Vector3(xr, sign * (safe(xr, pl) + 0.008f), pl);
+                    Vector3 vb = new Vector3(xr, sign * (safe(xr, pl) + 0.008f), pl);
                     float vmid = (xl + xr) * 0.5f;
-                    float hw = (safe(vmid, pl + 0.035f) - safe(vmid, pl - 0.035f)) * 0.5f;
-                    WBox(p, (va + bb) * 0.5f, (bb - va) * 0.5f, new Vector3(0f, 0.008f, 0f), new Vector3(0f, sign * hw, 0.035f));
+                    float halfDepth = (safe(vmid, pl + 0.035f) - safe(vmid, pl - 0.035f)) * 0.5f;
+                    WBox(p, (va + vb) * 0.5f, (vb - va) * 0.5f, new Vector3(0f, 0.008f, 0f), new Vector3(0f, sign * halfDepth, 0.035f));
                 }
             }
         }
@@ -72,7 +73,7 @@ namespace GallusHoldFix
         // The slatted berth aft of the cabin bulkhead, its head on the bulkhead and its outboard edge
         // against her side: eight slats on four bearers, a shelf along her side as far as there is room,
         // a head board, a foot board, a leeboard along the inboard edge and three legs.
-        private static void Berth(Parts p, System.Func<float, float, float> hw, ManualLogSource log)
+        private static void Berth(Parts p, Func<float, float, float> hw, ManualLogSource log)
         {
             float length = 1.6333333f;
             float width = 0.7564725f;
@@ -83,7 +84,7 @@ namespace GallusHoldFix
             float bearerBottom = -0.084f;
             float outer = hw(x1, slatBottom) - 0.015f;
             float inner = outer - width;
-            System.Func<float, float, float> skin = (x, z) => hw(x, z) - GDoorLap;
+            Func<float, float, float> skin = (x, z) => hw(x, z) - GDoorLap;
             float pitch = (outer - inner) / 8f;
             for (int v = 0; v < 8; v++)
             {
@@ -91,7 +92,7 @@ namespace GallusHoldFix
                     new Vector3(length * 0.5f, 0f, 0f), new Vector3(0f, pitch * 0.5f - 0.014f, 0f), new Vector3(0f, 0f, 0.0105f));
             }
             // the bearers, cut short where her side closes in
-            foreach (float bx in new[] { x0 + 0.12f, x0 + length * 0.36f, x0 + length * StoreHalf, x1 - 0.1f })
+            foreach (float bx in new[] { x0 + 0.12f, x0 + length * 0.36f, x0 + length * 0.68f, x1 - 0.1f })
             {
                 float yLow = inner - 0.02f;
                 float yHigh = Mathf.Min(outer + 0.02f, skin(bx, bearerBottom));
@@ -152,10 +153,10 @@ namespace GallusHoldFix
             }
             float ladderSwing = 0.27199998f;
             float clearance = inner - 0.02f - ladderSwing;
-            string report = "Gallus platforms: the slatted berth - straight, its head on the bulkhead: the bed's place " + (length * CabinX1).ToString("F2") + " x " + (width * 1.236f).ToString("F2")
+            string report = "Gallus platforms: the slatted berth - straight, its head on the bulkhead: the bed's place " + (length * 1.2f).ToString("F2") + " x " + (width * 1.236f).ToString("F2")
                 + " m at her size (the game's bed is 1.90 x 0.92), x " + x0.ToString("F2") + " to " + x1.ToString("F2") + " and y " + inner.ToString("F3") + " to " + outer.ToString("F3")
                 + " at her original size; slats at z " + slatTop.ToString("F2") + ", " + 1.4640001f.ToString("F2") + " m over the keelson; her side at the foot's outboard corner " + hw(x1, slatBottom).ToString("F3")
-                + "; the shelf beside it runs to x " + shelfEnd.ToString("F2") + "; the leeboard stands " + (clearance * 1.236f * 100f).ToString("F1") + " cm clear of the gangway ladder's swing; " + legs.ToString() + " legs.";
+                + "; the shelf beside it runs to x " + shelfEnd.ToString("F2") + "; the leeboard stands " + (clearance * 1.236f * 100f).ToString("F1") + " cm clear of the gangway ladder's swing; " + legs + " legs.";
             if (clearance < 0.004f)
             {
                 log.LogWarning(report + " TOO CLOSE TO THE LADDER'S SWING - her side reads narrower than measured.");
@@ -201,13 +202,13 @@ namespace GallusHoldFix
         }
 
         // Her side at x and z, the nearest of three samples a rail's depth apart, less 1 cm.
-        private static float ShelfSkin(System.Func<float, float, float> hw, float x, float z)
+        private static float ShelfSkin(Func<float, float, float> hw, float x, float z)
         {
             return Mathf.Min(hw(x - GRailD, z), Mathf.Min(hw(x, z), hw(x + GRailD, z))) - 0.01f;
         }
 
         // One 22 mm board from the face frame out to her side, between xa and xb on side s.
-        private static void ShelfBoard(Parts m, float xa, float xb, float s, float zTop, System.Func<float, float, float> hw)
+        private static void ShelfBoard(Parts m, float xa, float xb, float s, float zTop, Func<float, float, float> hw)
         {
             List<float> stops = new List<float>();
             for (float x = xa; x < xb - 0.01f; x += 0.15f)
@@ -216,7 +217,7 @@ namespace GallusHoldFix
             }
             stops.Add(xb);
             float face = 0.717f;
-            float zBottom = zTop - 0.022f;
+            float zBottom = zTop - ShelfT;
             for (int i = 0; i + 1 < stops.Count; i++)
             {
                 float x0 = stops[i];
@@ -246,7 +247,7 @@ namespace GallusHoldFix
 
         // A shelf unit on both sides: boards at the foot (with a base), mid and top, panels at the
         // given x out to her side, and a face frame of stiles and rails.
-        private static void ShelfUnit(Parts m, float[] stiles, float[] panels, bool withBase, System.Func<float, float, float> hw)
+        private static void ShelfUnit(Parts m, float[] stiles, float[] panels, bool withBase, Func<float, float, float> hw)
         {
             float xa = panels[0];
             float xb = panels[panels.Length - 1];
@@ -258,12 +259,12 @@ namespace GallusHoldFix
                     ShelfBoard(m, xa, xb, s, TopZ, hw);
                 }
                 ShelfBoard(m, xa, xb, s, ShelfMidZ, hw);
-                ShelfBoard(m, xa, xb, s, 0.26f, hw);
+                ShelfBoard(m, xa, xb, s, ShelfTopZ, hw);
                 foreach (float px in panels)
                 {
                     for (float z0 = zFoot; z0 < 0.259f; z0 += 0.06f)
                     {
-                        float z1 = Mathf.Min(0.26f, z0 + 0.06f);
+                        float z1 = Mathf.Min(ShelfTopZ, z0 + 0.06f);
                         float face = 0.717f;
                         float out0 = Mathf.Min(hw(px - GTreadT, z0), Mathf.Min(hw(px, z0), hw(px + GTreadT, z0))) - 0.008f;
                         float out1 = Mathf.Min(hw(px - GTreadT, z1), Mathf.Min(hw(px, z1), hw(px + GTreadT, z1))) - 0.008f;
@@ -276,7 +277,7 @@ namespace GallusHoldFix
                 float frameY = s * 0.7175f;
                 foreach (float sx in stiles)
                 {
-                    WBox(m, new Vector3(sx, frameY, (zFoot + 0.26f) * 0.5f), new Vector3(0.02f, 0f, 0f), new Vector3(0f, 0.0125f, 0f), new Vector3(0f, 0f, (0.26f - zFoot) * 0.5f));
+                    WBox(m, new Vector3(sx, frameY, (zFoot + ShelfTopZ) * 0.5f), new Vector3(0.02f, 0f, 0f), new Vector3(0f, 0.0125f, 0f), new Vector3(0f, 0f, (ShelfTopZ - zFoot) * 0.5f));
                 }
                 for (int i = 0; i + 1 < stiles.Length; i++)
                 {
@@ -291,7 +292,7 @@ namespace GallusHoldFix
         }
 
         // The built-in cubbies and shelves for one layout, hidden until bought.
-        private static void Shelves(Transform root, Layout l, System.Func<float, float, float> hw, bool withBase, ManualLogSource log)
+        private static void Shelves(Transform root, Layout l, Func<float, float, float> hw, bool withBase, ManualLogSource log)
         {
             if (l == null || l.seen == null) { return; }
             ShelfKit kit = new ShelfKit { layout = l.seen };
@@ -321,7 +322,7 @@ namespace GallusHoldFix
             kits.Add(kit);
             float footDepth = ShelfSkin(hw, -0.6f, TopZ) - ShelfFace;
             float midDepth = ShelfSkin(hw, -0.6f, ShelfMidZ) - ShelfFace;
-            float topDepth = ShelfSkin(hw, -0.6f, 0.26f) - ShelfFace;
+            float topDepth = ShelfSkin(hw, -0.6f, ShelfTopZ) - ShelfFace;
             log.LogInfo("Gallus platforms: '" + l.name + "' - built-in cubbies (x " + CubbyX[0].ToString("F2") + " to " + CubbyX[CubbyX.Length - 1].ToString("F2")
                 + ", four boxes a side) and shelves (x " + ShelfX[0].ToString("F2") + " to " + ShelfX[ShelfX.Length - 1].ToString("F2")
                 + ") on both sides, in mahogany, hidden until bought: " + 0.816f.ToString("F2") + " m high from the "
