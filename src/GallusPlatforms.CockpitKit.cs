@@ -285,7 +285,7 @@ namespace GallusHoldFix
         static void FoldBoard(DeskFold fold, Transform parent, string name, Vector3 lo, Vector3 hi, Material mat)
         {
             GallusMesh.Parts p = new GallusMesh.Parts();
-            p.uvScale = CabinX1;
+            p.uvScale = 1.2f;
             GallusMesh.AddBox(p, GallusMesh.Aligned(lo, hi));
             GameObject go = GallusMesh.MeshObject(parent, name, p, mat);
             go.layer = PointerLayer(go.layer);
